@@ -1,0 +1,8 @@
+namespace Multimedia
+{
+    public struct TimerCaps
+    {
+        public int periodMin;
+        public int periodMax;
+    }
+}
