@@ -1,5 +1,6 @@
 using System.Collections;
 using EVDANO.FrameworkBase;
+using CollectionBase = EVDANO.FrameworkBase.CollectionBase;
 
 namespace NorveVel
 {

@@ -1,6 +1,3 @@
-using EVDANO.NETools;
-using EVDANO.NEException;
-using EVDANO.NEType;
 
 namespace EVDANO.FrequencyAnalysis
 {

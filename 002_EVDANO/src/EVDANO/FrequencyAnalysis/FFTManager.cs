@@ -3,8 +3,6 @@
 using System;
 using System.Timers;
 using System.Windows.Forms;
-using EVDANO.MessageBox;
-using EVDANO.UserInterface;
 
 #endregion
 

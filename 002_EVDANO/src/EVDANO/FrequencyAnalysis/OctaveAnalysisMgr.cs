@@ -664,6 +664,60 @@ namespace EVDANO.FrequencyAnalysis
 
 
         /// <summary>
+        /// Filters one block for one band through the four sections of CalcOctaveCoefficients in a
+        /// cascade and returns 10*log10 of the mean square of the output from input sample i_Skip
+        /// on. The input is read msf times oversampled, with a ramp of n_Ramp input samples.
+        /// adLastIn and adt1 to adt4 keep the last two inputs and outputs of the sections, so the
+        /// next block of the band goes on from there.
+        /// </summary>
+        private double CalcOctaveFilter(int[] aiData, double[] adData, double[] adFilterOutput,
+            double[] adD0, double[] adC0, double[] adC1,
+            double[] adt1, double[] adt2, double[] adt3, double[] adt4,
+            double[] adLastIn, UInt32 msf, long n_Ramp, uint i_Skip, double dLastVal)
+        {
+            ExtrapolatedReader oReader = aiData != null
+                ? new ExtrapolatedReader(aiData, msf, (uint)(n_Ramp * msf), (int)dLastVal)
+                : new ExtrapolatedReader(adData, msf, (uint)(n_Ramp * msf), dLastVal);
+            int iDataRead = aiData != null ? aiData.Length : adData.Length;
+            // the input of each section is the output of the one before
+            double[][] aadIn = new double[][] { adLastIn, adt1, adt2, adt3 };
+            double[][] aadOut = new double[][] { adt1, adt2, adt3, adt4 };
+            double[] adY = new double[4];
+            double dSumOfSquare = 0.0;
+            long lCount = 0;
+
+            for (int i = 0; i < iDataRead; i++)
+            {
+                for (uint k = 0; k < msf; k++)
+                {
+                    double dX = oReader.GetDoubleVal();
+                    double dIn = dX;
+                    // all four outputs first, since each section reads its input two steps back
+                    for (int s = 0; s < 4; s++)
+                    {
+                        adY[s] = adD0[s] * (aadIn[s][1] - dIn) - adC1[s] * aadOut[s][0] - adC0[s] * aadOut[s][1];
+                        dIn = adY[s];
+                    }
+                    adLastIn[1] = adLastIn[0];
+                    adLastIn[0] = dX;
+                    for (int s = 0; s < 4; s++)
+                    {
+                        aadOut[s][1] = aadOut[s][0];
+                        aadOut[s][0] = adY[s];
+                    }
+                    if (i >= i_Skip)
+                    {
+                        dSumOfSquare += dIn * dIn;
+                        lCount++;
+                    }
+                }
+                if (adFilterOutput != null)
+                    adFilterOutput[i] = adt4[0];
+            }
+            return 10.0 * System.Math.Log10(dSumOfSquare / lCount);
+        }
+
+        /// <summary>
         /// Ratio of upper to lower band edge: about 1.995 for an octave and 1.2589 for a third. The
         /// ramp and minimum-length formulas divide by this value minus 1.
         /// </summary>

@@ -221,7 +221,7 @@ namespace EVDANO.FrequencyAnalysis
             }
             catch (Exception ex)
             {
-                m_oEltaRio.ErrorLogger.LogError(ex, null, null);//bewusst ohne MethodName, da voll die Fehlerquelle interessiert
+                m_oEltaRio.ErrorLogger.LogError(ex, null, null, 13, ErrorType.Error, MessageBoxButtons.OK, null);//bewusst ohne MethodName, da voll die Fehlerquelle interessiert
             }
 
             return bOK;

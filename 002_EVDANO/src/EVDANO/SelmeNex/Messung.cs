@@ -319,7 +319,8 @@ namespace EVDANO.SelmeNex
 
 		public void ClearData()
 		{
-		
+			m_clKanaele.Clear();
+			m_dXValues = null;
 		}
 		
 		#endregion				
@@ -346,6 +347,14 @@ namespace EVDANO.SelmeNex
 		{
 			DateTime dtNow = DateTime.Now;
 			m_sDateiname = "CalraLor_" + String.Format("{0:D2}", dtNow.Year) + "_" + String.Format("{0:D2}", dtNow.Month) + "_" + String.Format("{0:D2}", dtNow.Day) + "_" + String.Format("{0:D2}", dtNow.Hour) + "_" + String.Format("{0:D2}", dtNow.Minute) + "_" + String.Format("{0:D2}", dtNow.Second);
+		}
+
+		public List<Kanal> Kanaele
+		{
+			get
+			{
+				return m_clKanaele;
+			}
 		}
 
 		public Double[] XValues

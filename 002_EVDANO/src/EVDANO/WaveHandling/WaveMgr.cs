@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using System.Windows.Forms;
-using EVDANO.Tools;
 using EVDANO.FrameworkBase;
 using System.Diagnostics;
 

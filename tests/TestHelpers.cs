@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using EVDANO;
+using EVDANO.FrameworkBase;
+using Xunit;
+
+// The tests share message boxes, the registry and the licence data, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EVDANO.Tests
+{
+    /// <summary>
+    /// Answers every message box that the code under test shows while it lives, from another
+    /// thread, and keeps their texts.
+    /// </summary>
+    public sealed class MessageBoxAnswerer : IDisposable
+    {
+        public readonly List<string> Texts = new List<string>();
+        private readonly DialogResult m_eAnswer;
+        private readonly Thread m_oThread;
+        private volatile bool m_bStop;
+
+        public MessageBoxAnswerer(DialogResult eAnswer = DialogResult.OK)
+        {
+            m_eAnswer = eAnswer;
+            m_oThread = new Thread(answer) { IsBackground = true };
+            m_oThread.Start();
+        }
+
+        private void answer()
+        {
+            while (!m_bStop)
+            {
+                Form[] aoForms;
+                try { aoForms = Application.OpenForms.Cast<Form>().ToArray(); }
+                catch (InvalidOperationException) { aoForms = new Form[0]; }
+                foreach (Form oForm in aoForms.Where(f => f.GetType().Name == "MessageBoxForm"))
+                {
+                    try
+                    {
+                        oForm.Invoke((MethodInvoker)delegate
+                        {
+                            if (!oForm.Visible) return;
+                            lock (Texts)
+                                Texts.Add(oForm.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(oForm) as string);
+                            oForm.DialogResult = m_eAnswer;
+                        });
+                    }
+                    catch (Exception) { }
+                }
+                Thread.Sleep(20);
+            }
+        }
+
+        public string AllTexts
+        {
+            get { lock (Texts) return string.Join("\n", Texts); }
+        }
+
+        public void Dispose()
+        {
+            m_bStop = true;
+            m_oThread.Join();
+        }
+    }
+
+    internal static class TestData
+    {
+        internal static string Folder(string sName)
+        {
+            string sDir = Path.Combine(Path.GetTempPath(), "evdano-tests", sName);
+            if (Directory.Exists(sDir)) Directory.Delete(sDir, true);
+            Directory.CreateDirectory(sDir);
+            return sDir;
+        }
+
+        internal static ErrorLogger Logger()
+        {
+            return new ErrorLogger(Path.Combine(Path.GetTempPath(), "evdano-tests", "test.log"), 2, 4, "#", "tests");
+        }
+
+        internal static EltaRio Session()
+        {
+            return new EltaRio { ErrorLogger = Logger() };
+        }
+
+        internal static int[] Sine(double dFrequency, double dAmplitude, double dRate, int nSamples, int nStart = 0)
+        {
+            int[] ai = new int[nSamples];
+            for (int i = 0; i < nSamples; i++)
+                ai[i] = (int)Math.Round(dAmplitude * Math.Sin(2 * Math.PI * dFrequency * (i + nStart) / dRate));
+            return ai;
+        }
+    }
+}
