@@ -89,6 +89,35 @@ namespace EVDANO.Tests
             return new EltaRio { ErrorLogger = Logger() };
         }
 
+        /// <summary>
+        /// Writes a wave file: samples interleaved by channel, in 16-bit units (8-bit and 24-bit
+        /// files get them scaled), with an optional chunk before the data chunk.
+        /// </summary>
+        internal static FileInfo WriteWave(string sPath, int nChannels, int nBits, int nRate, int[] aiSamples, string sChunkBeforeData = null, short nFormatTag = 1)
+        {
+            int nBytes = nBits / 8;
+            using (BinaryWriter oWriter = new BinaryWriter(File.Create(sPath)))
+            {
+                int nData = aiSamples.Length * nBytes;
+                int nExtra = sChunkBeforeData == null ? 0 : 8 + sChunkBeforeData.Length;
+                oWriter.Write("RIFF".ToCharArray()); oWriter.Write(36 + nExtra + nData); oWriter.Write("WAVE".ToCharArray());
+                oWriter.Write("fmt ".ToCharArray()); oWriter.Write(16); oWriter.Write(nFormatTag); oWriter.Write((short)nChannels);
+                oWriter.Write(nRate); oWriter.Write(nRate * nBytes * nChannels); oWriter.Write((short)(nBytes * nChannels)); oWriter.Write((short)nBits);
+                if (sChunkBeforeData != null)
+                {
+                    oWriter.Write("LIST".ToCharArray()); oWriter.Write(sChunkBeforeData.Length); oWriter.Write(sChunkBeforeData.ToCharArray());
+                }
+                oWriter.Write("data".ToCharArray()); oWriter.Write(nData);
+                foreach (int n in aiSamples)
+                {
+                    if (nBytes == 1) oWriter.Write((byte)(n / 256 + 128));
+                    else if (nBytes == 2) oWriter.Write((short)n);
+                    else { oWriter.Write((byte)0x55); oWriter.Write((short)n); }
+                }
+            }
+            return new FileInfo(sPath);
+        }
+
         internal static int[] Sine(double dFrequency, double dAmplitude, double dRate, int nSamples, int nStart = 0)
         {
             int[] ai = new int[nSamples];

@@ -91,6 +91,80 @@ namespace EVDANO.FrequencyAnalysis
 		}
 
 		/// <summary>
+		/// Füllt die Tabellen für die fünf Blocklängen einmal.
+		/// </summary>
+		static FFTManager()
+		{
+			m_adHanningWindow16384	= makeHanningWindow(16384);
+			m_adHanningWindow8192	= makeHanningWindow(8192);
+			m_adHanningWindow4096	= makeHanningWindow(4096);
+			m_adHanningWindow2048	= makeHanningWindow(2048);
+			m_adHanningWindow1024	= makeHanningWindow(1024);
+
+			m_auShuffle_16384_tab	= makeShuffleTab(16384);
+			m_auShuffle_8192_tab	= makeShuffleTab(8192);
+			m_auShuffle_4096_tab	= makeShuffleTab(4096);
+			m_auShuffle_2048_tab	= makeShuffleTab(2048);
+			m_auShuffle_1024_tab	= makeShuffleTab(1024);
+
+			m_adSinus_16384_tab		= makeSinusTab(16384);
+			m_adSinus_8192_tab		= makeSinusTab(8192);
+			m_adSinus_4096_tab		= makeSinusTab(4096);
+			m_adSinus_2048_tab		= makeSinusTab(2048);
+			m_adSinus_1024_tab		= makeSinusTab(1024);
+		}
+
+		/// <summary>
+		/// Hanning-Fenster auf den Mittelwert 1 skaliert: 1 - cos(2*pi*k/N).
+		/// </summary>
+		private static double[] makeHanningWindow(int N)
+		{
+			double[] adWindow = new double[N];
+			for (int k = 0; k < N; k++)
+			{
+				adWindow[k] = 1.0 - Math.Cos(2.0 * Math.PI * k / N);
+			}
+			return adWindow;
+		}
+
+		/// <summary>
+		/// Bitumgekehrter Index von i (log2 N Bits), in dieser Reihenfolge liest SingleFFT die Daten.
+		/// </summary>
+		private static ushort[] makeShuffleTab(int N)
+		{
+			ushort[] auShuffle = new ushort[N];
+			for (int i = 0; i < N; i++)
+			{
+				int iReversed = 0;
+				for (int iBit = 1; iBit < N; iBit <<= 1)
+				{
+					iReversed = (iReversed << 1) | ((i & iBit) != 0 ? 1 : 0);
+				}
+				auShuffle[i] = (ushort)iReversed;
+			}
+			return auShuffle;
+		}
+
+		/// <summary>
+		/// Je Stufe L = 1, 2, 4 ... N/2 und J = 1 ... L das Paar cos(pi*(J-1)/L), -sin(pi*(J-1)/L),
+		/// als Real- und Imaginärteil des Drehfaktors: 2*(N-1) Werte.
+		/// </summary>
+		private static double[] makeSinusTab(int N)
+		{
+			double[] adSinus = new double[2 * (N - 1)];
+			int iIndex = 0;
+			for (int L = 1; L < N; L *= 2)
+			{
+				for (int J = 1; J <= L; J++)
+				{
+					adSinus[iIndex++] = Math.Cos(Math.PI * (J - 1) / L);
+					adSinus[iIndex++] = -Math.Sin(Math.PI * (J - 1) / L);
+				}
+			}
+			return adSinus;
+		}
+
+		/// <summary>
 		/// This is valid only after SetValues has run for the current block length.
 		/// </summary>
 		public double Pegelkorrekturterm { get { return m_dKorrekturterm; } }
@@ -336,7 +410,8 @@ namespace EVDANO.FrequencyAnalysis
 					LE1 = 2 * L;
 					for (J=1;J<=L;J++)
 					{
-						// The sine table holds interleaved pairs, sine first and cosine second.
+						// The sine table holds interleaved pairs: the real part of the twiddle factor first,
+						// read as sina, and its imaginary part second, read as cosa.
 						// Each butterfly group takes two entries, and over all stages J runs 1 + 2
 						// + … + N/2 = N − 1 times. The table therefore needs at least 2·(N − 1)
 						// entries, which is 8190 for N = 4096.
