@@ -132,6 +132,7 @@ namespace EVDANO.FrequencyAnalysis
         private bool m_bFirstTime = true;
         private bool m_bNurPegelBerechnung = false;
         private bool m_bFirstFilter;
+        private bool m_bStopAnalyse = false;
 
         public OctaveAnalysisMgr(ErrorLogger oErrorLogger) : base (oErrorLogger)
         {
@@ -260,11 +261,11 @@ namespace EVDANO.FrequencyAnalysis
         /// <summary>
         /// Example: third octave at 48000 Hz with a 100 Hz lowest band gives b - 1 = 0.2589. Then n
         /// = 96000 / 0.2589 / 100 ≈ 3708 samples, and the length is 3708 / 48000 * 2 ≈ 0.155 s. f_g
-        /// is the centre of the band at LowFrequencyIndex.
+        /// is the centre of the band at uLowFrequencyIndex.
         /// </summary>
         public double GetMinSingalLength(int uLowFrequencyIndex, AnalyseTyp oAnalyseTyp, double dScanRate)
         {
-            double f_g = GetCenterFrequency(m_uLowFrequencyIndex, oAnalyseTyp.Bandbreite);
+            double f_g = GetCenterFrequency(uLowFrequencyIndex, oAnalyseTyp.Bandbreite);
             //T = 2 / (b * f_g)
             Int64 n_sn = (Int64)((dScanRate * 2) / (GetRelativeBandwidth(oAnalyseTyp.Bandbreite) - 1.0) / f_g);
             //t = n*dt
@@ -286,6 +287,7 @@ namespace EVDANO.FrequencyAnalysis
             m_oAfterFinishOktavAnalyse = oAfterFinishedDelegate;
             m_bFirstTime = true;
             m_bNurPegelBerechnung = bNurPegelberechnung;
+            m_bStopAnalyse = false;
 
         }
 
@@ -515,6 +517,9 @@ namespace EVDANO.FrequencyAnalysis
                         // first report is 3.
                         WhileCalculatingDelegateProp("Berechnung Terz/Oktavanalyse" + sSuffixForDelegate, (i + 1) * 100 / iFilterCount);
                     }
+                    // StopAnalyse lets the calculation stop after this band
+                    if (m_bStopAnalyse)
+                        break;
                 }
             }
             catch (OutOfMemoryException oexp)
@@ -549,6 +554,7 @@ namespace EVDANO.FrequencyAnalysis
         public override void StopAnalyse()
         {
             base.StopAnalyse();
+            m_bStopAnalyse = true;
         }
 
         public AfterFinishAnalyseDelegate AfterFinishOktavanalyse
