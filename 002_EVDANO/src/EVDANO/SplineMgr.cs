@@ -468,15 +468,16 @@ namespace EVDANO
         /// </summary>
         private static void solveTridiag(double sub, double diag, ref double[] b, int n)
         {
-            for (int i = 2; i <= n; i++)
+            double[] adSub = new double[n + 1];
+            double[] adDiag = new double[n + 1];
+            double[] adSup = new double[n + 1];
+            for (int i = 1; i <= n; i++)
             {
-                b[i] -= sub * b[i - 1];
+                adSub[i] = sub;
+                adDiag[i] = diag;
+                adSup[i] = sub;
             }
-            b[n] /= diag;
-            for (int j = n - 1; j >= 1; j--)
-            {
-                b[j] = (b[j] - (sub * b[j + 1])) / diag;
-            }
+            solveTridiag(adSub, adDiag, adSup, ref b, n);
         }
 
         /// <summary>
@@ -524,7 +525,7 @@ namespace EVDANO
             num2 = adYValuesIN.Length;
             length = num2 * num;
             destinationArray = new double[length];
-            dDeltaXOut = dDeltaXIn / ((double) (num - 1));
+            dDeltaXOut = dDeltaXIn / ((double) num);
             num6 = num2 + 1;
             // The overlap must be between 1 and the buffer length. The copy reads adYValuesIN[i -
             // length], and the final interval needs sourceArray[length].

@@ -828,8 +828,48 @@ namespace EVDANO.WaveHandling
         public FileInfo AusschnittSpeichern(double dFrom, double dTo, string sFullFileName)
         {
             FileInfo fi = null;
+            // createRIFF makes the member header describe the new file; the loaded file keeps its own.
+            WaveHeader ow = this.WaveHeaderData;
+            WaveMgr.WaveFormat wf = new WaveMgr.WaveFormat();
+            wf.FormatTag = 1;
+            wf.Channels = (short)ow.nChannels;
+            wf.BitsPerSample = (short)ow.nBitsPerSample;
+            wf.SamplesPerSecond = (int)ow.uScanRate;
+            wf.BlockAlign = (short)ow.uBlockAlign;
+            wf.AverageBytesPerSecond = (int)ow.uBytesPerSecond;
 
+            uint oHeaderLength = ow.nBytesPerSample * ow.nChannels;
+            // Rounded to the nearest frame as GetAusschnittValues does, and cut at the file's end.
+            long lFirst = ow.lHeaderLength + (long)(dFrom * ow.uScanRate + 0.5) * oHeaderLength;
+            long lEnd = Math.Min(ow.lHeaderLength + (long)(dTo * ow.uScanRate + 0.5) * oHeaderLength, this.FileInfo.Length);
+            try
+            {
+                this.createRIFF(sFullFileName, wf);
+                byte[] abData = new byte[Math.Max(lEnd - lFirst, 0)];
+                using (FileStream oWaveFile = new FileStream(this.FileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                    oWaveFile.Seek(lFirst, SeekOrigin.Begin);
+                    oWaveFile.Read(abData, 0, abData.Length);
+                }
+                Writer.Write(abData);
 
+                // RIFF and data lengths, as DateiSpeichern patches them
+                Writer.Seek(4, SeekOrigin.Begin);
+                Writer.Write(abData.Length + 36);
+                Writer.Seek(40, SeekOrigin.Begin);
+                Writer.Write(abData.Length);
+
+                Writer.Close();
+                this.Writer = null;
+                this.WaveFile.Close();
+                this.WaveFile = null;
+                fi = new FileInfo(sFullFileName);
+            }
+            catch (Exception e)
+            {
+                m_oEltaRio.ErrorLogger.LogError(e, "", null, 9, ErrorType.Message, MessageBoxButtons.OK, null);
+            }
+            m_oWaveHeader = ow;
             return fi;
         }
         #endregion
