@@ -22,6 +22,7 @@ namespace EVDANO.Tests
     {
         public readonly List<string> Texts = new List<string>();
         private readonly DialogResult m_eAnswer;
+        private readonly List<Form> m_clAnswered = new List<Form>();
         private readonly Thread m_oThread;
         private volatile bool m_bStop;
 
@@ -39,7 +40,7 @@ namespace EVDANO.Tests
                 Form[] aoForms;
                 try { aoForms = Application.OpenForms.Cast<Form>().ToArray(); }
                 catch (InvalidOperationException) { aoForms = new Form[0]; }
-                foreach (Form oForm in aoForms.Where(f => f.GetType().Name == "MessageBoxForm"))
+                foreach (Form oForm in aoForms.Where(f => f.GetType().Name == "MessageBoxForm" && !m_clAnswered.Contains(f)))
                 {
                     try
                     {
@@ -49,6 +50,7 @@ namespace EVDANO.Tests
                             lock (Texts)
                                 Texts.Add(oForm.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(oForm) as string);
                             oForm.DialogResult = m_eAnswer;
+                            m_clAnswered.Add(oForm);
                         });
                     }
                     catch (Exception) { }
@@ -81,7 +83,7 @@ namespace EVDANO.Tests
 
         internal static ErrorLogger Logger()
         {
-            return new ErrorLogger(Path.Combine(Path.GetTempPath(), "evdano-tests", "test.log"), 2, 4, "#", "tests");
+            return new ErrorLogger(Path.Combine(Path.GetTempPath(), "evdano-tests", "test.log"), 100, 200, "#", "tests");
         }
 
         internal static EltaRio Session()

@@ -125,7 +125,7 @@ namespace NorveVel
         }
 
         /// <summary>
-        /// looks up an object in the cache
+        /// puts the saved object in the place of the cached one with its key
         /// </summary>
         /// <param name="oObject">the object</param>
 		public static void UpdateCache(DataLayerBase oObject)
@@ -153,6 +153,7 @@ namespace NorveVel
                     if ((int)o.Values[primaryKeyName] == pkValue)
                     {
                         oFoundObject = o;
+                        oObjectCollectionBase.UpdateObject(oObject, i);
                         break;
                     }
                 }
