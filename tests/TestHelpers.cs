@@ -23,12 +23,19 @@ namespace EVDANO.Tests
         public readonly List<string> Texts = new List<string>();
         private readonly DialogResult m_eAnswer;
         private readonly List<Form> m_clAnswered = new List<Form>();
+        private readonly string m_sDialog;
+        private readonly Action<Form> m_oDialogAction;
         private readonly Thread m_oThread;
         private volatile bool m_bStop;
 
-        public MessageBoxAnswerer(DialogResult eAnswer = DialogResult.OK)
+        /// <summary>
+        /// A dialog of the type named sDialog gets oDialogAction once, on its own thread.
+        /// </summary>
+        public MessageBoxAnswerer(DialogResult eAnswer = DialogResult.OK, string sDialog = null, Action<Form> oDialogAction = null)
         {
             m_eAnswer = eAnswer;
+            m_sDialog = sDialog;
+            m_oDialogAction = oDialogAction;
             m_oThread = new Thread(answer) { IsBackground = true };
             m_oThread.Start();
         }
@@ -52,6 +59,15 @@ namespace EVDANO.Tests
                             oForm.DialogResult = m_eAnswer;
                             m_clAnswered.Add(oForm);
                         });
+                    }
+                    catch (Exception) { }
+                }
+                foreach (Form oForm in aoForms.Where(f => f.GetType().Name == m_sDialog && f.Visible && !m_clAnswered.Contains(f)))
+                {
+                    try
+                    {
+                        oForm.BeginInvoke(m_oDialogAction, oForm);
+                        m_clAnswered.Add(oForm);
                     }
                     catch (Exception) { }
                 }

@@ -35,8 +35,7 @@ namespace EVDANO
 				m_oRegKey = Registry.CurrentUser.OpenSubKey(sApplicationRegistryPath,true);
 				if (m_oRegKey == null)
 				{
-					// A freshly created key stores the defaults and leaves the fields unscaled,
-					// unlike the read branch below.
+					// A freshly created key stores the defaults.
 					m_oRegKey = Registry.CurrentUser.CreateSubKey(sApplicationRegistryPath);
 					m_oRegKey.SetValue("LogFileName",this.m_sLogFileName);
 					m_oRegKey.SetValue("LogFileMinSize",m_iMinSize);
@@ -47,13 +46,11 @@ namespace EVDANO
 				{
 					m_sLogFileName =
 						Convert.ToString(getRegValue(m_oRegKey,"LogFileName",m_sLogFileName));
-					// Values read from the registry are multiplied by 1000 here, and cutLogFile
-					// multiplies again; a stored 4 makes the field 4000 and the limit 4,000,000
-					// bytes.
+					// Sizes are stored in KB as they are; cutLogFile multiplies by 1000.
 					m_iMinSize = Convert.ToInt32(getRegValue(m_oRegKey,
-						"LogFileMinSize",m_iMinSize)) * 1000;
+						"LogFileMinSize",m_iMinSize));
 					m_iMaxSize = Convert.ToInt32(getRegValue(m_oRegKey,
-						"LogFileMaxSize",m_iMaxSize)) * 1000;
+						"LogFileMaxSize",m_iMaxSize));
 					m_sStartOfEntry =
 						Convert.ToString(getRegValue(m_oRegKey,"LogFileStartOfEntry",m_sStartOfEntry));
                     m_sLogFileName = Convert.ToString(getRegValue(m_oRegKey, "LogFileName", m_sLogFileName));
@@ -163,6 +160,8 @@ namespace EVDANO
 				}
                 sw.WriteLine(Environment.NewLine);
 		        sw.Close();
+				// FileInfo keeps the length of its first query, so it is refreshed to see the entry.
+				m_oFileInfo.Refresh();
 				if (m_oFileInfo.Exists)
 				{
 					cutLogFile();
@@ -374,6 +373,8 @@ namespace EVDANO
 			string sNewName = m_oFileInfo.FullName;
 			m_oFileInfo = null;
 			System.Threading.Thread.Sleep(200);
+			// Mono's MoveTo goes by the state cached before the file was written.
+			oTempFileInfo.Refresh();
 			oTempFileInfo.MoveTo(sNewName); 
 			m_oFileInfo = new FileInfo(sNewName);
 		}
@@ -434,8 +435,7 @@ namespace EVDANO
 				m_iMaxSize = value;
 				if (m_oRegKey != null)
 				{
-					// The value is written as given, without the scaling applied when the registry
-					// is read.
+					// The value is written as given, in KB, as the registry is read.
 					m_oRegKey.SetValue("LogFileMaxSize",value);
 				}
 			}
