@@ -831,11 +831,9 @@ namespace EVDANO.WaveHandling
             // createRIFF makes the member header describe the new file; the loaded file keeps its own.
             WaveHeader ow = this.WaveHeaderData;
             WaveMgr.WaveFormat wf = new WaveMgr.WaveFormat();
-            wf.FormatTag = 1;
             wf.Channels = (short)ow.nChannels;
             wf.BitsPerSample = (short)ow.nBitsPerSample;
             wf.SamplesPerSecond = (int)ow.uScanRate;
-            wf.BlockAlign = (short)ow.uBlockAlign;
             wf.AverageBytesPerSecond = (int)ow.uBytesPerSecond;
 
             uint oHeaderLength = ow.nBytesPerSample * ow.nChannels;
