@@ -32,6 +32,9 @@ namespace EVDANO.Tests
             Assert.Equal(4, oStereo.WaveHeaderData.lNumerOfSamples);
             Assert.Equal(44100.0, oStereo.WaveHeaderData.dScanRate);
             Assert.Equal(44, oStereo.WaveHeaderData.lHeaderLength);
+            WaveMgr oHeaderCopy = new WaveMgr(m_oSession);
+            oHeaderCopy.SetHeaderData(oStereo.WaveHeaderData);
+            Assert.Equal(oStereo.WaveHeaderData, oHeaderCopy.WaveHeaderData);
             Assert.Equal(aiLeft, oStereo.ReadFullWaveData(WaveMgr.WaveLoadMode.eMonoFromFirstChannel));
             Assert.Equal(aiRight, oStereo.ReadFullWaveData(WaveMgr.WaveLoadMode.eMonoFromSecondChannel));
             Assert.Equal(new[] { 550, -900, 1350, 0 }, oStereo.ReadFullWaveData(WaveMgr.WaveLoadMode.eMonoFromBothChannels));
@@ -60,6 +63,7 @@ namespace EVDANO.Tests
                 Assert.Equal(0, oHeader.lNumerOfSamples);
                 Assert.Equal(0, oHeader.nChannels);
                 Assert.Contains("Windows-PCM", oAnswerer.AllTexts);
+                Assert.False(new WaveMgr(m_oSession).FileInfoSet(new FileInfo(sFile)));
             }
         }
 
@@ -69,6 +73,13 @@ namespace EVDANO.Tests
             int[] aiRamp = Enumerable.Range(0, 8000).Select(i => i - 4000).ToArray();
             WaveMgr oWaveMgr = load(TestData.WriteWave(Path.Combine(m_sDir, "rampe.wav"), 1, 16, 8000, aiRamp));
             Assert.Equal(aiRamp.Skip(4000).Take(2000), oWaveMgr.GetAusschnittValues(0.5, 0.75, null, WaveMgr.WaveLoadMode.eMonoFromFirstChannel));
+            Assert.Equal(aiRamp.Skip(6000), oWaveMgr.GetAusschnittValues(0.75, 1.0, null, WaveMgr.WaveLoadMode.eMonoFromFirstChannel));
+            // bounds between frames: the frames from the rounded start up to the rounded end
+            using (MessageBoxAnswerer oAnswerer = new MessageBoxAnswerer())
+            {
+                Assert.Equal(aiRamp.Skip(1000).Take(2001), oWaveMgr.GetAusschnittValues(1000.3 / 8000, 3000.6 / 8000, null, WaveMgr.WaveLoadMode.eMonoFromFirstChannel));
+                Assert.Equal(aiRamp.Skip(1001).Take(1999), oWaveMgr.GetAusschnittValues(1000.6 / 8000, 3000.3 / 8000, null, WaveMgr.WaveLoadMode.eMonoFromFirstChannel));
+            }
 
             oWaveMgr.ReadFullWaveData(WaveMgr.WaveLoadMode.eMonoFromFirstChannel);
             oWaveMgr.AusschnittIndexMin = 8000;
@@ -91,6 +102,9 @@ namespace EVDANO.Tests
             int[] aiTone = TestData.Sine(1000, 1000, 8000, 8000);
             WaveMgr oWaveMgr = load(TestData.WriteWave(Path.Combine(m_sDir, "ton.wav"), 2, 16, 8000, interleave(aiTone, aiTone.Select(n => -n).ToArray())));
             Assert.Equal(10 * Math.Log10(1000.0 * 1000.0 / 2), oWaveMgr.GetRMS(WaveMgr.WaveLoadMode.eMonoFromFirstChannel), 1);
+            // a mono file whose last block is short
+            WaveMgr oMono = load(TestData.WriteWave(Path.Combine(m_sDir, "mono.wav"), 1, 16, 8000, aiTone.Take(4100).ToArray()));
+            Assert.Equal(10 * Math.Log10(1000.0 * 1000.0 / 2), oMono.GetRMS(WaveMgr.WaveLoadMode.eMonoFromFirstChannel), 1);
 
             string sCopy = Path.Combine(m_sDir, "kopie.wav");
             Assert.True(oWaveMgr.CopyFileTo(sCopy));

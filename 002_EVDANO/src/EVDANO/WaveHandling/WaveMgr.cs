@@ -876,9 +876,10 @@ namespace EVDANO.WaveHandling
         {
             uint oHeaderLength = this.WaveHeaderData.nBytesPerSample * this.WaveHeaderData.nChannels;
 
-            // The output length is the duration in samples, rounded: 0.5 s at 8000 Hz gives 4000
-            // entries. A dTo below dFrom gives a negative size, which throws before the try block.
-            int[] aIOut = new int[(int)((dTo - dFrom) * this.WaveHeaderData.uScanRate + 0.5)];
+            // The output length is the number of frames between the rounded bounds: 0.5 s at
+            // 8000 Hz gives 4000 entries. A dTo below dFrom gives a negative size, which throws
+            // before the try block.
+            int[] aIOut = new int[(long)(dTo * this.WaveHeaderData.uScanRate + 0.5) - (long)(dFrom * this.WaveHeaderData.uScanRate + 0.5)];
             try
             {
                 FileStream oFS = new FileStream(this.FileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -898,12 +899,11 @@ namespace EVDANO.WaveHandling
 
 
 
-                long lRawDataLength = this.FileInfo.Length - (long)this.WaveHeaderData.lHeaderLength;
                 long lBlocksRead = 0;
 
                 long lOrigFileEnd = this.WaveHeaderData.lHeaderLength + (long)(dTo * this.WaveHeaderData.uScanRate + 0.5) * oHeaderLength;
-                if (lOrigFileEnd > lRawDataLength)
-                    lOrigFileEnd = lRawDataLength;
+                if (lOrigFileEnd > this.FileInfo.Length)
+                    lOrigFileEnd = this.FileInfo.Length;
 
 
                 int ixFProfileArray = 0;
@@ -1130,10 +1130,10 @@ namespace EVDANO.WaveHandling
                 }
                 // Samples are read in blocks of m_uReadBlockLength. The last block is cut to the
                 // samples not yet counted.
-                while (oBR.BaseStream.Position < m_oWaveHeader.lDataLength)
+                while (oBR.BaseStream.Position < m_oWaveHeader.lHeaderLength + m_oWaveHeader.lDataLength)
                 {
                     long nReadableBlockLength = m_uReadBlockLength;
-                    if (m_oWaveHeader.lDataLength < oBR.BaseStream.Position + m_uReadBlockLength * m_oWaveHeader.nBytesPerSample * m_oWaveHeader.nChannels)
+                    if (m_oWaveHeader.lHeaderLength + m_oWaveHeader.lDataLength < oBR.BaseStream.Position + m_uReadBlockLength * m_oWaveHeader.nBytesPerSample * m_oWaveHeader.nChannels)
                     {//letzter Fetch
                         nReadableBlockLength = m_oWaveHeader.lNumerOfSamples - lBlocksRead * m_uReadBlockLength;
                     }
@@ -1276,7 +1276,6 @@ namespace EVDANO.WaveHandling
                     // The upper view bound is set to the whole file; the lower bound stays as it
                     // is.
                     m_iAusschnittIndexMax = m_oWaveHeader.lNumerOfSamples;
-                    bWorked = true;
                 }
                 catch (IOException)
                 {
@@ -1539,14 +1538,11 @@ namespace EVDANO.WaveHandling
             return dRetArr;
         }
 
-        /// <summary>
-        /// uScanRate is not among the copied fields, so it keeps its current value while dScanRate
-        /// is taken over.
-        /// </summary>
         public void SetHeaderData(WaveHeader oWaveHeader)
         {
             //URSPRUNGSHEADER
             m_oWaveHeader.dScanRate = oWaveHeader.dScanRate;
+            m_oWaveHeader.uScanRate = oWaveHeader.uScanRate;
             m_oWaveHeader.lDataLength = oWaveHeader.lDataLength;
             m_oWaveHeader.lHeaderLength = oWaveHeader.lHeaderLength;
             m_oWaveHeader.lNumerOfSamples = oWaveHeader.lNumerOfSamples;
