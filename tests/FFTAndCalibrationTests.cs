@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using EVDANO.FrameworkBase;
 using EVDANO.FrequencyAnalysis;
 using EVDANO.WaveHandling;
@@ -12,10 +13,10 @@ namespace EVDANO.Tests
     {
         private static readonly double s_dToneLevel = 10 * Math.Log10(1000.0 * 1000.0 / 2);
 
-        private static WaveMgr LoadTone(EltaRio oSession, string sName, int nRate, double dSeconds)
+        private static WaveMgr LoadTone(EltaRio oSession, string sName, int nRate, double dSeconds, double dFrequency = 1000, double dDBPerSecond = 0)
         {
             FileInfo oFile = TestData.WriteWave(Path.Combine(TestData.Folder(sName), "ton.wav"), 1, 16, nRate,
-                TestData.Sine(1000, 1000, nRate, (int)(nRate * dSeconds)));
+                TestData.Sine(dFrequency, 1000, nRate, (int)(nRate * dSeconds)).Select((n, i) => (int)Math.Round(n * Math.Pow(10, dDBPerSecond * i / nRate / 20))).ToArray());
             WaveMgr oWaveMgr = new WaveMgr(oSession);
             Assert.True(oWaveMgr.FileInfoSet(oFile));
             oWaveMgr.ReadFullWaveData(WaveMgr.WaveLoadMode.eMonoFromFirstChannel);
@@ -84,13 +85,22 @@ namespace EVDANO.Tests
         public void CalibrateFindsTheValueOfACalibratorTone()
         {
             EltaRio oSession = TestData.Session();
-            WaveMgr oWaveMgr = LoadTone(oSession, "kalibrator", 48000, 5.0);
-            PegelkalibratorManager oKalibrator = new PegelkalibratorManager(oWaveMgr, oSession, 94, PegelkalibratorManager.INVALID_DB, null);
+            // 250 Hz: a 20 ms block holds five whole periods
+            WaveMgr oWaveMgr = LoadTone(oSession, "kalibrator", 48000, 5.0, 250);
+            PegelkalibratorManager oKalibrator = new PegelkalibratorManager(oWaveMgr, oSession, 124, PegelkalibratorManager.INVALID_DB, null);
             double dKalibrierwert = 0;
 
-            Assert.True(oKalibrator.Calibrate(0, 5, ref dKalibrierwert, WaveMgr.WaveLoadMode.eMonoFromFirstChannel));
-            Assert.InRange(oKalibrator.Kalibrierwert, 94 - (s_dToneLevel + 29.7) - 0.1, 94 - (s_dToneLevel + 29.7) + 0.1);
-            Assert.Equal(oKalibrator.Kalibrierwert, dKalibrierwert);
+            PegelkalibratorManager oSteigend = new PegelkalibratorManager(LoadTone(oSession, "steigend", 48000, 5.0, 250, 0.25), oSession, 124, PegelkalibratorManager.INVALID_DB, null);
+            using (MessageBoxAnswerer oAnswerer = new MessageBoxAnswerer(DialogResult.No))
+            {
+                Assert.True(oKalibrator.Calibrate(0, 5, ref dKalibrierwert, WaveMgr.WaveLoadMode.eMonoFromFirstChannel));
+                Assert.Empty(oAnswerer.Texts);
+                Assert.InRange(oKalibrator.Kalibrierwert, 124 - (s_dToneLevel + 29.7) - 0.002, 124 - (s_dToneLevel + 29.7) + 0.002);
+                Assert.Equal(oKalibrator.Kalibrierwert, dKalibrierwert);
+
+                Assert.False(oSteigend.Calibrate(0, 5, ref dKalibrierwert, WaveMgr.WaveLoadMode.eMonoFromFirstChannel));
+                Assert.Contains("kriecht aufwärts", oAnswerer.AllTexts);
+            }
 
             using (MessageBoxAnswerer oAnswerer = new MessageBoxAnswerer())
             {

@@ -107,10 +107,10 @@ namespace EVDANO.FrequencyAnalysis
                     dSumOfSquare += dValue;
                     dTotalSOS += dValue;
 
-                    if (uiAccessed++ == uiDouble4percentValuesOfASecond)
+                    if (++uiAccessed == uiDouble4percentValuesOfASecond)
                     {
 
-                        if (uiValue == uiDouble4percentValuesOfASecond)
+                        if (uiValue == uiDouble4percentValuesOfASecond - 1)
                         {
                             dEffektivPegelS = dSumOfSquare;
                         }
@@ -133,7 +133,7 @@ namespace EVDANO.FrequencyAnalysis
 
                         if (dLastPegel < dPegel + 10e-3 && dLastPegel > dPegel - 10e-3)
                         {
-                            if (dLastPegel > dPegel)
+                            if (dLastPegel < dPegel)
                             {
                                 if (iDirUp < 0)
                                     iDirUp = 0;
@@ -143,7 +143,7 @@ namespace EVDANO.FrequencyAnalysis
                                 else
                                     uiCalibCounter = 0;
                             }
-                            else if (dLastPegel < dPegel)
+                            else if (dLastPegel > dPegel)
                             {
                                 if (iDirUp > 0)
                                     iDirUp = 0;
