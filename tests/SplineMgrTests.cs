@@ -60,15 +60,23 @@ namespace EVDANO.Tests
                 Assert.Equal(Math.Sin(2 * Math.PI * 10 * i / 360.0), adYOut[i], 3);
             }
 
+            // 1001 input steps at 16 kHz are exactly 3003 steps at 48 kHz
+            double[] adXLang = Enumerable.Range(0, 1002).Select(i => i / 16000.0).ToArray();
+            SplineMgr.TrasformScanRate(16000, 48000, adXLang, new double[1002], out adXOut, out adYOut);
+            Assert.Equal(3004, adYOut.Length);
+            SplineMgr.TrasformScanRate(16000, 48000, new double[1002], 0, 1 / 16000.0, out adXOut, out adYOut);
+            Assert.Equal(3004, adYOut.Length);
+
+            // 0.7 s: 5600 steps at 8 kHz are 15435 at 22.05 kHz
             WaveMgr oWaveMgr = new WaveMgr(TestData.Session());
-            oWaveMgr.FileInfoSet(TestData.WriteWave(Path.Combine(TestData.Folder("spline"), "ton.wav"), 1, 16, 8000, TestData.Sine(100, 10000, 8000, 801)));
+            oWaveMgr.FileInfoSet(TestData.WriteWave(Path.Combine(TestData.Folder("spline"), "ton.wav"), 1, 16, 8000, TestData.Sine(100, 10000, 8000, 5601)));
             oWaveMgr.ReadFullWaveData(WaveMgr.WaveLoadMode.eMonoFromFirstChannel);
-            WaveMgr oResampled = SplineMgr.TrasformScanRate(oWaveMgr, 12000);
-            Assert.Equal(12000.0, oResampled.WaveHeaderData.dScanRate);
-            Assert.Equal(1201, oResampled.WaveHeaderData.lNumerOfSamples);
-            Assert.Equal(1201, oResampled.WaveData.Length);
-            for (int i = 0; i < 1201; i++)
-                Assert.InRange(oResampled.WaveData[i] - 10000 * Math.Sin(2 * Math.PI * 100 * i / 12000.0), -3, 3);
+            WaveMgr oResampled = SplineMgr.TrasformScanRate(oWaveMgr, 22050);
+            Assert.Equal(22050.0, oResampled.WaveHeaderData.dScanRate);
+            Assert.Equal(15436, oResampled.WaveHeaderData.lNumerOfSamples);
+            Assert.Equal(15436, oResampled.WaveData.Length);
+            for (int i = 0; i < 15436; i++)
+                Assert.InRange(oResampled.WaveData[i] - 10000 * Math.Sin(2 * Math.PI * 100 * i / 22050.0), -3, 3);
         }
 
         [Fact]

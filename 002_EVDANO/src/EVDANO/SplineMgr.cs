@@ -208,8 +208,8 @@ namespace EVDANO
             int num5 = (int) (sCM / ((long) iScanRateIn));
             int num6 = oWaveMgr.WaveData.Length;
             // The output count keeps the duration, so 101 samples at 100 Hz become 201 at 200 Hz.
-            // The cast truncates, so a duration that does not fit the new grid loses its fraction.
-            int num7 = ((int) (((oWaveMgr.WaveHeaderData.lNumerOfSamples - 1.0) / oWaveMgr.WaveHeaderData.dScanRate) * iScanRateOut)) + 1;
+            // The division truncates, so a duration that does not fit the new grid loses its fraction.
+            int num7 = ((int) (((oWaveMgr.WaveHeaderData.lNumerOfSamples - 1) * iScanRateOut) / iScanRateIn)) + 1;
             double[] numArray3 = new double[num7];
             double[] numArray4 = new double[num7];
             double num8 = (int) (sCM / ((long) iScanRateOut));
@@ -301,7 +301,7 @@ namespace EVDANO
             long num2 = sCM / ((long) iScanRateOut);
             int num3 = (int) (sCM / ((long) iScanRateIn));
             int num4 = adXValuesIn.Length;
-            int length = ((int) ((((double) (adXValuesIn.Length - 1)) / ((double) iScanRateIn)) * iScanRateOut)) + 1;
+            int length = ((int) ((((long) (adXValuesIn.Length - 1)) * iScanRateOut) / iScanRateIn)) + 1;
             adXValuesOut = new double[length];
             adYValuesOut = new double[length];
             // The last point is preset before the single-sample check, so an empty input throws
@@ -358,7 +358,7 @@ namespace EVDANO
             long num2 = sCM / ((long) iScanRateOut);
             int num3 = (int) (sCM / ((long) iScanRateIn));
             int num4 = adYValuesIn.Length;
-            int length = ((int) ((((double) (adYValuesIn.Length - 1)) / ((double) iScanRateIn)) * iScanRateOut)) + 1;
+            int length = ((int) ((((long) (adYValuesIn.Length - 1)) * iScanRateOut) / iScanRateIn)) + 1;
             adXValuesOut = new double[length];
             adYValuesOut = new double[length];
             // Output spacing in x units. For example, 0.01 resampled from 100 to 250 gives 0.004.
