@@ -128,6 +128,12 @@ namespace EVDANO.Tests
             Assert.True(oGeladen.IsDeleted);
             Assert.Null(laden(42));
             Assert.False(neu("nie gespeichert", 0).Delete());
+
+            using (MessageBoxAnswerer oAnswerer = new MessageBoxAnswerer())
+            {
+                Assert.False(new Messpunkt(m_oSession).Load(false, "Nichts = 1"));
+                Assert.Contains("Datenbankfehler", oAnswerer.AllTexts);
+            }
         }
 
         [Fact]

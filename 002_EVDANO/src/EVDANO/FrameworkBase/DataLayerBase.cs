@@ -627,6 +627,7 @@ namespace EVDANO.FrameworkBase
                 System.Diagnostics.Trace.WriteLine(ex.Message);
                 System.Diagnostics.Trace.WriteLine(ex.StackTrace);
                 this.HandleException(this.EltaRio, ex, oCmd);
+                bReturn = false;
             }
             return bReturn;
         }
