@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Threading;
+using System.Windows.Forms;
 using EVDANO.Util;
 using Xunit;
 
@@ -50,6 +52,7 @@ namespace EVDANO.Tests
             Assert.True(Utilities.CheckCharsForFileName("Messung_1"));
             Assert.False(Utilities.CheckCharsForFileName("Messung(1)"));
             Assert.False(Utilities.CheckCharsForFileName("a.wav"));
+            Assert.Equal(Path.GetDirectoryName(Application.ExecutablePath), Utilities.GetApplicationPath());
 
             List<int[]> clOriginal = new List<int[]> { new[] { 1, 2 } };
             List<int[]> clKopie = Utilities.Clone(clOriginal);

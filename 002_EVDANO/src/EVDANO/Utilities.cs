@@ -240,9 +240,9 @@ namespace EVDANO
             {
                 sAppPath = sAppPath.Replace(@"\bin\Release", "");
             }
-            // This cuts at the last backslash and drops the file name, so C:\App\Tool.exe becomes
-            // C:\App.
-            sAppPath = sAppPath.Substring(0, sAppPath.LastIndexOfAny(new char[] { char.Parse(@"\") }));
+            // This cuts at the last directory separator and drops the file name, so C:\App\Tool.exe
+            // becomes C:\App.
+            sAppPath = sAppPath.Substring(0, sAppPath.LastIndexOfAny(new char[] { char.Parse(@"\"), Path.DirectorySeparatorChar }));
             return (sAppPath);
         }
         /// <summary>
