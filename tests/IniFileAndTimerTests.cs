@@ -28,6 +28,15 @@ namespace EVDANO.Tests
             Assert.Equal("9", oIni.IniReadValue("Allgemein", "Grenze"));
             Assert.Equal("a b", oIni.IniReadValue("Neu", "Wert"));
 
+            // a null value deletes the key, a null key the section
+            oIni.IniWriteValue("Filter", "Ordnung", null);
+            Assert.Equal("", oIni.IniReadValue("Filter", "Ordnung"));
+            Assert.Equal("Tiefpass", oIni.IniReadValue("Filter", "Name"));
+            oIni.IniWriteValue("Filter", null, null);
+            Assert.Equal("", oIni.IniReadValue("Filter", "Name"));
+            Assert.Equal("9", oIni.IniReadValue("Allgemein", "Grenze"));
+            Assert.Equal("a b", oIni.IniReadValue("Neu", "Wert"));
+
             Exception oFehlt = Assert.Throws<Exception>(() => oIni.GetDoubleFromIniFile("Filter", "fehlt"));
             Assert.Contains("Eintrag ist leer oder existiert nicht", oFehlt.Message);
             Exception oKeineDatei = Assert.Throws<Exception>(() => new IniFile(sDir + "\\keine.ini"));

@@ -2,8 +2,9 @@
    EVDANO.HiPerfTimer); off Windows they do not exist. The EVDANO build compiles this file with gcc
    into its output folder as libkernel32.so, and EVDANO.dll.config maps "Kernel32.dll" and
    "kernel32" to it for Mono. The INI functions read and write Windows INI files as Windows does:
-   sections and keys are found without regard to case and values are trimmed; backslashes in the
-   file name are path separators. The counter is CLOCK_MONOTONIC in nanoseconds. */
+   sections and keys are found without regard to case and values are trimmed; a NULL value deletes
+   the key and a NULL key the whole section; backslashes in the file name are path separators.
+   The counter is CLOCK_MONOTONIC in nanoseconds. */
 #include <ctype.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -147,7 +148,7 @@ long WritePrivateProfileString(const char *sSection, const char *sKey, const cha
         if ((sName = section_of(sCopy)) != NULL)
         {
             /* the key goes at the end of its section when it was not there */
-            if (bInSection && !bWritten)
+            if (bInSection && !bWritten && sKey && sValue)
             {
                 fprintf(pFile, "%s=%s\n", sKey, sValue);
                 bWritten = 1;
@@ -155,17 +156,20 @@ long WritePrivateProfileString(const char *sSection, const char *sKey, const cha
             bInSection = strcasecmp(sName, sSection) == 0;
             bSectionFound |= bInSection;
         }
-        else if (bInSection && !bWritten && key_of(sCopy, &sKeyName, &sOldValue) && strcasecmp(sKeyName, sKey) == 0)
+        else if (bInSection && sKey && !bWritten && key_of(sCopy, &sKeyName, &sOldValue) && strcasecmp(sKeyName, sKey) == 0)
         {
-            fprintf(pFile, "%s=%s\n", sKey, sValue);
+            if (sValue)
+                fprintf(pFile, "%s=%s\n", sKey, sValue);
             bWritten = 1;
             free(sCopy);
             continue;
         }
         free(sCopy);
-        fprintf(pFile, "%s\n", sLine);
+        /* a NULL key leaves out its section, the section line with it */
+        if (sKey || !bInSection)
+            fprintf(pFile, "%s\n", sLine);
     }
-    if (!bWritten)
+    if (!bWritten && sKey && sValue)
     {
         if (!bSectionFound)
             fprintf(pFile, "[%s]\n", sSection);
