@@ -35,6 +35,12 @@ namespace EVDANO.Tests
             for (int i = 0; i < ad.Length; i++)
                 if (Math.Abs(i - 125) >= 10)
                     Assert.True(ad[i] < ad[125] - 40, "line " + i + ": " + ad[i]);
+
+            // without DC suppression an offset of half the amplitude stays in line 0
+            oFFT.FFTInBlocksInit(TestData.Sine(1000, 1000, 8192, 1024).Select(n => n + 500).ToArray(), 1024, 512, 8192, 0, false, null);
+            oFFT.FFTInBlocks();
+            ad = oFFT.FFTResults.aFFTResults[0].adFFT;
+            Assert.InRange(ad[0], ad[125] - 10, ad[125] + 10);
         }
 
         [Fact]

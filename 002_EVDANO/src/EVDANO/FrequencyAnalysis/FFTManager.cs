@@ -327,7 +327,7 @@ namespace EVDANO.FrequencyAnalysis
 					
 				for (int i = 0; i < iAnzahlGanzerBloecke; i++)
 				{
-					m_oFFTResults.aFFTResults[i].adFFT				= SingleFFT(m_aiData, iDatenIndex, ref adReal, ref adImag, true);
+					m_oFFTResults.aFFTResults[i].adFFT				= SingleFFT(m_aiData, iDatenIndex, ref adReal, ref adImag, m_bSuppressDC);
 					// This is the time of the block centre in seconds. Example: N = 4096 at 48000
 					// Hz puts block 0 at 2048/48000 ≈ 0.043 s.
 					m_oFFTResults.aFFTResults[i].dTime				= 1.0/m_dAbtastRate * ((m_uFFTBlockLength / 2) + i * (m_uFFTBlockLength - m_uUeberlappung));
