@@ -27,6 +27,17 @@ namespace EVDANO.Tests
             oMgr.TimeDomainOctaveAnalysis(TestData.Sine(1000, 1000, 48000, 48000), null, "");
             oMgr.TimeDomainOctaveAnalysis(TestData.Sine(1000, 1000, 48000, 48000, 48000), null, "");
             Assert.InRange(oMgr.OctaveAnalyseResult.adPegel[13], dExpected - 0.5, dExpected + 0.5);
+
+            // a later block longer than the first overruns the output buffers: an error, no finish
+            int nFinished = 0;
+            oMgr.TimeDomainOctaveAnalysisInit(48000, oTyp, 0, () => nFinished++, false);
+            oMgr.TimeDomainOctaveAnalysis(TestData.Sine(1000, 1000, 48000, 4800), null, "");
+            using (MessageBoxAnswerer oAnswerer = new MessageBoxAnswerer())
+            {
+                oMgr.TimeDomainOctaveAnalysis(TestData.Sine(1000, 1000, 48000, 9600, 4800), null, "");
+                Assert.Contains("Interner Fehler", oAnswerer.AllTexts);
+            }
+            Assert.Equal(1, nFinished);
         }
     }
 }

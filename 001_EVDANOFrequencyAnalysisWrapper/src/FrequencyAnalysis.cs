@@ -211,6 +211,7 @@ namespace EVDANO.FrequencyAnalysisWrapper
 			if (null == m_oAnalyseTyp)
 			{
 				MessageBox.Show("Bitte zuerst Analysetyp setzen ('SetAnalyseTyp()')");
+				return;
 			}
 
 			m_oOctaveAnalysisMgr.TimeDomainOctaveAnalysisInit(dScanRate, m_oAnalyseTyp,

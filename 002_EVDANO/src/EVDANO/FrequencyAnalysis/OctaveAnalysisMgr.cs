@@ -524,15 +524,19 @@ namespace EVDANO.FrequencyAnalysis
             }
             catch (OutOfMemoryException oexp)
             {
-                // Logged and not rethrown, so the finish callback below still runs.
+                // Logged and not rethrown. The finish callback does not run, and a first block
+                // stays the first block.
                 m_oErrorLogger.LogError(oexp,"Dieser Rechner hat nicht genug Speicherplatz für diese Berechnung.", "Dieser Rechner hat nicht genug Speicherplatz für diese Berechnung.", (int)'\r', ErrorType.Error, MessageBoxButtons.OK, null);
+                return;
             }
             catch (System.Threading.ThreadAbortException)
             {
             }
-            catch(IndexOutOfRangeException)
+            catch(IndexOutOfRangeException oexp)
             {
-
+                // For example a block longer than the first one, whose output buffers it overruns.
+                m_oErrorLogger.LogError(oexp, null, null, (int)'\r', ErrorType.Error, MessageBoxButtons.OK, null);
+                return;
             }
             catch (Exception exp)
             {
@@ -542,8 +546,7 @@ namespace EVDANO.FrequencyAnalysis
                 return;
             }
 
-            // Also reached after the out-of-memory and index errors caught above; only the general
-            // handler returns before this.
+            // Also reached after a thread abort; the other handlers return before this.
             if(m_oAfterFinishOktavAnalyse!=null)
                 m_oAfterFinishOktavAnalyse();
 
