@@ -14,7 +14,7 @@ namespace EVDANO.Tests
             File.WriteAllLines(Path.Combine(sDir, "M1.HDR"), new[] {
                 "SERIES CH_01:Druck, CH_02:Beschleunigung X", "DATE 03/15/2012", "TIME 10:20:30",
                 "RATE 1000", "VERT_UNITS Pa, m/s2", "SLOPE 0.5, 0.0025", "Y_OFFSET 1.0, -2",
-                "NUM_SAMPS 3", "COMMENT Probelauf", "" });
+                "NUM_SAMPS 6", "COMMENT Probelauf", "" });
             using (BinaryWriter oWriter = new BinaryWriter(File.Create(Path.Combine(sDir, "M1.dat"))))
                 foreach (short n in new short[] { 10, 400, -20, 800, 30, -1200 })
                     oWriter.Write(n);
@@ -24,7 +24,12 @@ namespace EVDANO.Tests
             Assert.Equal("Probelauf", oMessung.Kommentar);
             Assert.Empty(oMessung.Kanaele);
 
-            oMessung.ReadDataFiles(true);
+            // NUM_SAMPS counts the values of both channels
+            using (MessageBoxAnswerer oAnswerer = new MessageBoxAnswerer())
+            {
+                oMessung.ReadDataFiles(true);
+                Assert.Empty(oAnswerer.Texts);
+            }
             Assert.Equal(2, oMessung.Kanaele.Count);
             Assert.Equal("Druck", oMessung.Kanaele[0].Bezeichnung);
             Assert.Equal("Beschleunigung X", oMessung.Kanaele[1].Bezeichnung);

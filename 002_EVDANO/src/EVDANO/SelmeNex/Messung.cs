@@ -187,9 +187,9 @@ namespace EVDANO.SelmeNex
 				m_dXValues = new Double[nNumberOfSamples/nNumberOfChannels];
 
 				adKanalzuordnungen = new Double[nNumberOfChannels][];
-				// The full NUM_SAMPS value becomes the per-channel sample count. ReadDataFiles
-				// then reads NUM_SAMPS × channel count values.
-				m_nNumerOfSamplesPerChannel = nNumberOfSamples;
+				// NUM_SAMPS counts the values of all channels, so ReadDataFiles reads NUM_SAMPS
+				// values in all.
+				m_nNumerOfSamplesPerChannel = nNumberOfSamples/nNumberOfChannels;
 
 				Kanal oKanal;
 
@@ -256,6 +256,7 @@ namespace EVDANO.SelmeNex
 			Double[] adYOffset=null;
 			readHeaderData(ref nNumberOfChannels, ref adKanalzuordnungen, ref adSlope, ref adYOffset, false);
 
+			FileStream fs = null;
 			try
 			{
 				if (bReadMessdaten == true)
@@ -263,7 +264,7 @@ namespace EVDANO.SelmeNex
 					String sData = m_sFilePath + "\\" + Dateiname + ".dat";
 					//Handle zur Messwertdatei holen
 					System.IO.FileInfo oFileInfo = new System.IO.FileInfo(sData);
-					FileStream fs = oFileInfo.OpenRead();
+					fs = oFileInfo.OpenRead();
 					BinaryReader br = new BinaryReader(fs);
 
 					double dMaxValue = 0;
@@ -314,6 +315,12 @@ namespace EVDANO.SelmeNex
 				String sHeaderFilePath = m_sFilePath + "\\" + Dateiname + ".HDR";
 				MessageBox.Show("Fehlerhafter Headerfile: " + sHeaderFilePath + Environment.NewLine + Environment.NewLine + e.Message + Environment.NewLine + e.StackTrace,"Fehler", MessageBoxButtons.OK);
 				return;
+			}
+			finally
+			{
+				// Also closed when reading fails.
+				if (fs != null)
+					fs.Close();
 			}
 		}
 
