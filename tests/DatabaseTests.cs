@@ -2,6 +2,9 @@ extern alias framework;
 using System;
 using System.Data.OleDb;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using EVDANO.FrameworkBase;
 using NorveVel;
 using Xunit;
@@ -47,6 +50,26 @@ namespace EVDANO.Tests
         }
     }
 
+    /// <summary>A caller's table with a Date key.</summary>
+    public class Tageswert : DataLayerBase
+    {
+        public Tageswert(EltaRio oSession) : base(oSession)
+        {
+        }
+
+        protected override void initialize()
+        {
+            Table.Name = "Tageswert";
+            Table.Columns.Add(new DataColumn("Tag", OleDbType.Date, true));
+            Table.Columns.Add(new DataColumn("Wert", OleDbType.Double, false));
+        }
+
+        public Tageswert Kopie()
+        {
+            return (Tageswert)Copy(new Tageswert(EltaRio));
+        }
+    }
+
     /// <summary>Messpunkte of a group; their relation rows go to the table Zuordnung.</summary>
     public class MesspunktCollection : CollectionBase
     {
@@ -81,6 +104,22 @@ namespace EVDANO.Tests
             oPunkt.Values["Wert"] = dWert;
             oPunkt.Values["Aktiv"] = true;
             return oPunkt;
+        }
+
+        [DllImport("libc")]
+        private static extern int readlink(string sPath, byte[] abBuffer, int nSize);
+
+        /// <summary>
+        /// How many of this process's file descriptors are open on the database file, once the
+        /// connections that no one holds are collected.
+        /// </summary>
+        private int offeneVerbindungen()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            string sFile = Path.Combine(Path.GetTempPath(), "evdano-tests", "db", "evdano.db");
+            byte[] ab = new byte[4096];
+            return Directory.GetFiles("/proc/self/fd").Count(s => { int n = readlink(s, ab, ab.Length); return n > 0 && Encoding.UTF8.GetString(ab, 0, n) == sFile; });
         }
 
         private Messpunkt laden(int nID)
@@ -123,11 +162,34 @@ namespace EVDANO.Tests
             CollectionBase oGefunden = oSuche.Suche(true, "ID");
             Assert.Equal(2, oGefunden.Count);
             Assert.Equal(43, oGefunden.GetObject(1).Values["ID"]);
+            using (MessageBoxAnswerer oAnswerer = new MessageBoxAnswerer())
+            {
+                // criteria that match two rows load nothing and leave the object new
+                Assert.False(oSuche.Load(true, null));
+                Assert.True(oSuche.IsNew);
+                Assert.Equal(DataLayerBase.NoValueInt, oSuche.OriginalValues["ID"]);
+
+                // a session without a connection object gets one for each command
+                EltaRio oOhne = TestData.Session();
+                oOhne.SetConnectionString(m_oSession.ConnectionString);
+                Messpunkt oOhneVerbindung = new Messpunkt(oOhne);
+                oOhneVerbindung.Values["ID"] = 41;
+                Assert.True(oOhneVerbindung.Load());
+                Assert.Equal("Halle", oOhneVerbindung.Values["Name"]);
+                Assert.Empty(oAnswerer.Texts);
+            }
 
             Assert.True(oGeladen.Delete());
             Assert.True(oGeladen.IsDeleted);
             Assert.Null(laden(42));
             Assert.False(neu("nie gespeichert", 0).Delete());
+
+            // an edited key deletes the stored row, not the one the new key names
+            Messpunkt oDachboden = laden(43);
+            oDachboden.Values["ID"] = 41;
+            Assert.True(oDachboden.Delete());
+            Assert.Null(laden(43));
+            Assert.NotNull(laden(41));
 
             using (MessageBoxAnswerer oAnswerer = new MessageBoxAnswerer())
             {
@@ -153,6 +215,15 @@ namespace EVDANO.Tests
             Assert.True(oKopie.Save());
             Assert.Equal(42, oKopie.Values["ID"]);
             Assert.Equal(2.5, laden(42).Values["Wert"]);
+
+            // a copy of an object with a Date key gets a new key when it is saved
+            Utilities.ExecuteNonQuery("CREATE TABLE Tageswert (Tag DATETIME, Wert DOUBLE)", m_oSession);
+            Tageswert oTag = new Tageswert(m_oSession);
+            oTag.Values["Tag"] = new DateTime(2024, 1, 2);
+            oTag.Values["Wert"] = 4.5;
+            Assert.True(oTag.Save());
+            Assert.True(oTag.Kopie().Save());
+            Assert.Equal(2L, Utilities.ExecuteScalar("select count(*) from Tageswert where Wert = 4.5", m_oSession));
         }
 
         [Fact]
@@ -188,6 +259,13 @@ namespace EVDANO.Tests
             EltaRio oOhne = TestData.Session();
             oOhne.SetConnectionString(m_oSession.ConnectionString);
             Assert.Equal(41L, new DBMgr(oOhne).ExecuteScalar("select max(ID) from Messpunkt"));
+            // closing the reader closes the connection that ExecuteReader opened
+            int nOffen = offeneVerbindungen();
+            OleDbDataReader oOhneReader = new DBMgr(oOhne).ExecuteReader("select Name from Messpunkt");
+            Assert.True(oOhneReader.Read());
+            Assert.Equal(nOffen + 1, offeneVerbindungen());
+            oOhneReader.Close();
+            Assert.Equal(nOffen, offeneVerbindungen());
 
             DBMgr oDB = new DBMgr(m_oSession);
             m_oSession.DBConnectionOpen();
@@ -206,6 +284,11 @@ namespace EVDANO.Tests
             Assert.Equal(3.5, Utilities.ExecuteScalar("select Wert from Messpunkt", m_oSession));
             using (MessageBoxAnswerer oAnswerer = new MessageBoxAnswerer())
             {
+                // a null value keeps its place among the parameters
+                Utilities.ExecuteNonQuery(m_oSession, "INSERT INTO Messpunkt (ID, Name, Wert) VALUES (@Param0, @Param1, @Param2)", 50, null, 7.5);
+                Assert.Empty(oAnswerer.Texts);
+                Assert.Equal(7.5, Utilities.ExecuteScalar("select Wert from Messpunkt where ID = 50", m_oSession));
+
                 Assert.Equal("0", Utilities.ExecuteScalar("select x from nichts", m_oSession));
                 Assert.Contains("Datenbankfehler", oAnswerer.AllTexts);
             }

@@ -193,7 +193,12 @@ namespace System.Data.OleDb
 
         public OleDbDataReader ExecuteReader()
         {
-            return Run(() => new OleDbDataReader(toSqlite().ExecuteReader()));
+            return ExecuteReader(CommandBehavior.Default);
+        }
+
+        public OleDbDataReader ExecuteReader(CommandBehavior eBehavior)
+        {
+            return Run(() => new OleDbDataReader(toSqlite().ExecuteReader(eBehavior)));
         }
     }
 

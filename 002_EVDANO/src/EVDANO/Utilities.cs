@@ -50,18 +50,22 @@ namespace EVDANO
         /// <param name="oSession">Session</param>
         public static void ExecuteNonQuery(string sSQL, EltaRio oSession)
         {
+            OleDbConnection conn = null;
             try
             {
             Trace.WriteLine(sSQL);
-            OleDbConnection conn = new OleDbConnection(oSession.ConnectionString);
+            conn = new OleDbConnection(oSession.ConnectionString);
             OleDbCommand oCmd = new OleDbCommand(sSQL, conn);
             oCmd.Connection.Open();
             oCmd.ExecuteNonQuery();
-            conn.Close();
             }
             catch (Exception ex)
             {
                 ShowDataBaseConnectionMessage(oSession, ex);
+            }
+            finally
+            {
+                conn?.Close();
             }
         }
         /// <summary>
@@ -72,35 +76,36 @@ namespace EVDANO
         /// <param name="values">Parameterwerte</param>
         public static void ExecuteNonQuery(EltaRio oSession, string sSQL, params object[] values)
         {
+            OleDbConnection conn = null;
             try
             { 
                 Trace.WriteLine(sSQL);
 
-                OleDbConnection conn = new OleDbConnection(oSession.ConnectionString);
+                conn = new OleDbConnection(oSession.ConnectionString);
                 OleDbCommand oCmd = new OleDbCommand(sSQL, conn);
                 int iCount = 0;
                 foreach (var item in values)
                 {
-                    // Null values are skipped without a placeholder, and iCount counts only added
-                    // values. OleDb binds parameters by position, so every later value shifts one
-                    // place left.
-                    if (item != null)
-                    {
-                        string sParamName = "@Param" + iCount.ToString();
-                        OleDbParameter param = new OleDbParameter(sParamName, (object)item.GetType());
-                        // This value replaces the one given to the constructor.
-                        param.Value = item;
-                        oCmd.Parameters.Add(param);
-                        iCount++;
-                    }
+                    // A null value is bound as DBNull, so it keeps its place: OleDb binds
+                    // parameters by position.
+                    object oValue = item ?? DBNull.Value;
+                    string sParamName = "@Param" + iCount.ToString();
+                    OleDbParameter param = new OleDbParameter(sParamName, (object)oValue.GetType());
+                    // This value replaces the one given to the constructor.
+                    param.Value = oValue;
+                    oCmd.Parameters.Add(param);
+                    iCount++;
                 }
                 oCmd.Connection.Open();
                 oCmd.ExecuteNonQuery();
-                conn.Close();
             }
             catch (Exception ex)
             {
                 ShowDataBaseConnectionMessage(oSession, ex);
+            }
+            finally
+            {
+                conn?.Close();
             }
         }
         
@@ -129,18 +134,22 @@ namespace EVDANO
         {
             // "0" is returned only when the command fails. An empty result set gives null.
             object oValue = "0";
+            OleDbConnection conn = null;
             try
             {
                 Trace.WriteLine(sSQL);
-                OleDbConnection conn = new OleDbConnection(oSession.ConnectionString);
+                conn = new OleDbConnection(oSession.ConnectionString);
                 OleDbCommand oCmd = new OleDbCommand(sSQL, conn);
                 oCmd.Connection.Open();
                 oValue = oCmd.ExecuteScalar();
-                conn.Close();
             }
             catch (Exception ex)
             {
                 ShowDataBaseConnectionMessage(oSession, ex);
+            }
+            finally
+            {
+                conn?.Close();
             }
             return (oValue);
         }
@@ -232,6 +241,9 @@ namespace EVDANO
         public static string GetApplicationPath()
         {
             string sAppPath = Application.ExecutablePath;
+            // This cuts at the last directory separator and drops the file name, so C:\App\Tool.exe
+            // becomes C:\App, and C:\App\bin\Debug\Tool.exe becomes C:\App as well.
+            sAppPath = sAppPath.Substring(0, sAppPath.LastIndexOfAny(new char[] { char.Parse(@"\"), Path.DirectorySeparatorChar }));
             if (sAppPath.EndsWith(@"\bin\Debug"))
             {
                 sAppPath = sAppPath.Replace(@"\bin\Debug", "");
@@ -240,9 +252,6 @@ namespace EVDANO
             {
                 sAppPath = sAppPath.Replace(@"\bin\Release", "");
             }
-            // This cuts at the last directory separator and drops the file name, so C:\App\Tool.exe
-            // becomes C:\App.
-            sAppPath = sAppPath.Substring(0, sAppPath.LastIndexOfAny(new char[] { char.Parse(@"\"), Path.DirectorySeparatorChar }));
             return (sAppPath);
         }
         /// <summary>

@@ -72,10 +72,17 @@ namespace EVDANO.FrameworkBase
 
 
 
-            object oResult = oCmd.ExecuteScalar();
-            if (bCloseConnection)
+            object oResult;
+            try
             {
-                oConn.Close();
+                oResult = oCmd.ExecuteScalar();
+            }
+            finally
+            {
+                if (bCloseConnection)
+                {
+                    oConn.Close();
+                }
             }
             return oResult;
         }
@@ -106,17 +113,24 @@ namespace EVDANO.FrameworkBase
 
 
 
-            object oResult = oCmd.ExecuteNonQuery();
-            if (bCloseConnection)
+            object oResult;
+            try
             {
-                oConn.Close();
+                oResult = oCmd.ExecuteNonQuery();
+            }
+            finally
+            {
+                if (bCloseConnection)
+                {
+                    oConn.Close();
+                }
             }
             return oResult;
         }
 
         /// <summary>
-        /// The connection is left open for the returned reader; this method never closes it, and
-        /// the caller owns the reader.
+        /// The connection is left open for the returned reader, and the caller owns the reader. A
+        /// connection opened here is closed when the reader is closed.
         /// </summary>
         public OleDbDataReader ExecuteReader(string sSQL)
         {
@@ -134,12 +148,14 @@ namespace EVDANO.FrameworkBase
 
 
 
+            CommandBehavior eBehavior = CommandBehavior.Default;
             if (oConn.State == ConnectionState.Broken || oConn.State == ConnectionState.Closed)
             {
                 oConn.Open();
+                eBehavior = CommandBehavior.CloseConnection;
             }
 
-            OleDbDataReader oDataReader = oCmd.ExecuteReader();
+            OleDbDataReader oDataReader = oCmd.ExecuteReader(eBehavior);
             return  oDataReader;
         }
     }

@@ -233,6 +233,7 @@ namespace EVDANO.FrameworkBase
                     oType = System.Data.OleDb.OleDbType.Numeric;
                     break;
                 case "Long":
+                case "Int64":
                     oType = System.Data.OleDb.OleDbType.Numeric;
                     break;
                 case "Char":
@@ -266,7 +267,7 @@ namespace EVDANO.FrameworkBase
             oBuild.Append(this.Table.Name);
 
             OleDbCommand oCmd = new OleDbCommand();
-            oCmd.Connection = this.EltaRio.DBConnection;
+            oCmd.Connection = GetConnection();
             int nParam = 0;
             // After initializeArrays there is one entry per column, so this branch runs whenever
             // Table has columns. Columns still at their no-value default add no condition, so an
@@ -395,13 +396,14 @@ namespace EVDANO.FrameworkBase
         {
             CollectionBase oCol = null;
             OleDbCommand oCmd=null;
+            OleDbDataReader oReader = null;
+            // The connection is opened here only if it is closed or broken, and closed only if
+            // opened here. A connection the caller already opened therefore stays open.
+            bool bHandleConnection = false;
             try
             {
                 oCmd = getCommandSelect(sOrderBy, bLoadLike, sWhere, values);
 
-                // The connection is opened here only if it is closed or broken, and closed only if
-                // opened here. A connection the caller already opened therefore stays open.
-                bool bHandleConnection = false;
                 //ist das Connectionobjekt noch nicht geöffnet gewesen, dann öffnen
                 if (oCmd.Connection.State == ConnectionState.Closed || oCmd.Connection.State == ConnectionState.Broken)
                 {
@@ -409,7 +411,7 @@ namespace EVDANO.FrameworkBase
                     bHandleConnection = true;
                 }
 
-                OleDbDataReader oReader = oCmd.ExecuteReader();
+                oReader = oCmd.ExecuteReader();
 
                 oCol = this.CreateCollection();
                 while (oReader.Read())
@@ -435,15 +437,21 @@ namespace EVDANO.FrameworkBase
 
                     oCol.Add(oToAdd);
                 }
-                oReader.Close();
-                if (bHandleConnection)
-                {
-                    oCmd.Connection.Close();
-                }
             }
             catch (Exception ex)
             {
                 this.HandleException(this.EltaRio, ex, oCmd);
+                oCol = null;
+            }
+            finally
+            {
+                // Closed on success and on failure.
+                if (oReader != null)
+                    oReader.Close();
+                if (bHandleConnection)
+                {
+                    oCmd.Connection.Close();
+                }
             }
             return oCol;
         }
@@ -456,10 +464,12 @@ namespace EVDANO.FrameworkBase
         {
             CollectionBase oCol = null;
             OleDbCommand oCmd = null;
+            OleDbDataReader oReader = null;
+            bool bHandleConnection = false;
             try
             {
 
-                oCmd = new OleDbCommand(sSQL, this.EltaRio.DBConnection);
+                oCmd = new OleDbCommand(sSQL, GetConnection());
                 
                 //Werte kommen gleich dran gehängt
                 if (values != null)
@@ -479,7 +489,6 @@ namespace EVDANO.FrameworkBase
                 }
 
                 //Connection checken, andernfalls öffnen
-                bool bHandleConnection = false;
                 if (oCmd.Connection.State == ConnectionState.Closed || oCmd.Connection.State == ConnectionState.Broken)
                 {
                     oCmd.Connection.Open();
@@ -489,7 +498,7 @@ namespace EVDANO.FrameworkBase
                 //Statement anzeigen (Debug)
                 this.showStatement(oCmd);
 
-                OleDbDataReader oReader = oCmd.ExecuteReader();
+                oReader = oCmd.ExecuteReader();
 
                 oCol = this.CreateCollection();
                 while (oReader.Read())
@@ -510,16 +519,21 @@ namespace EVDANO.FrameworkBase
 
                     oCol.Add(oToAdd);
                 }
-                oReader.Close();
-                if (bHandleConnection)
-                {
-                    oCmd.Connection.Close();
-                }
             }
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine(ex.Message);
                 this.HandleException(this.EltaRio, ex, oCmd);
+                oCol = null;
+            }
+            finally
+            {
+                if (oReader != null)
+                    oReader.Close();
+                if (bHandleConnection)
+                {
+                    oCmd.Connection.Close();
+                }
             }
             return oCol;
         }
@@ -555,14 +569,17 @@ namespace EVDANO.FrameworkBase
         {
             bool bReturn = true;
             OleDbCommand oCmd=null;
+            OleDbDataReader oReader = null;
+            bool bHandleConnection = false;
             try
             {
-                // Backup of the search values, restored when the result is not exactly one row, so
-                // the caller's criteria survive.
+                // Backup of the search values, the originals and IsNew, restored when the result
+                // is not exactly one row, so the caller's criteria and object state survive.
                 System.Collections.Hashtable cBackup = m_cValues.Clone() as Hashtable;
+                System.Collections.Hashtable cOriginalBackup = m_cOriginalValues.Clone() as Hashtable;
+                bool bIsNewBackup = m_bIsNew;
                 oCmd = getCommandSelect(null, bLoadLike, sWhere, values);
 
-                bool bHandleConnection = false;
                 //ist das Connectionobjekt noch nicht geöffnet gewesen, dann öffnen
                 if (oCmd.Connection.State == ConnectionState.Closed || oCmd.Connection.State == ConnectionState.Broken)
                 {
@@ -570,7 +587,7 @@ namespace EVDANO.FrameworkBase
                     bHandleConnection = true;
                 }
 
-                OleDbDataReader oReader = oCmd.ExecuteReader();
+                oReader = oCmd.ExecuteReader();
 
 
                 if (oReader.Read())
@@ -603,9 +620,6 @@ namespace EVDANO.FrameworkBase
                     bReturn = false;
                 }
 
-                oReader.Close();
-                
-
                 //nur "wenn okay", denn sonst sind Daten gelöscht!
                 if (bReturn)
                 {
@@ -616,10 +630,8 @@ namespace EVDANO.FrameworkBase
                 {
                     //und die neuen wiederherstellen (die alten fehlgeschlagenen entsorgen)
                     this.m_cValues = cBackup;
-                }
-                if (bHandleConnection)
-                {
-                    oCmd.Connection.Close();
+                    this.m_cOriginalValues = cOriginalBackup;
+                    this.m_bIsNew = bIsNewBackup;
                 }
             }
             catch (Exception ex)
@@ -628,6 +640,16 @@ namespace EVDANO.FrameworkBase
                 System.Diagnostics.Trace.WriteLine(ex.StackTrace);
                 this.HandleException(this.EltaRio, ex, oCmd);
                 bReturn = false;
+            }
+            finally
+            {
+                // Closed on success and on failure.
+                if (oReader != null)
+                    oReader.Close();
+                if (bHandleConnection)
+                {
+                    oCmd.Connection.Close();
+                }
             }
             return bReturn;
         }
@@ -771,9 +793,9 @@ namespace EVDANO.FrameworkBase
 
                     this.showStatement(oCmd);
 
+                    bool bHandleConnection = false;
                     try
                     {
-                        bool bHandleConnection = false;
                         if (oConn.State != ConnectionState.Open)
                         {
                             oConn.Open();
@@ -790,6 +812,8 @@ namespace EVDANO.FrameworkBase
                     }
                     catch (Exception ex)
                     {
+                        if (bHandleConnection)
+                            oConn.Close();
                         System.Diagnostics.Trace.WriteLine(ex.Message);
                         System.Diagnostics.Trace.WriteLine(ex.StackTrace);
                         this.HandleException(this.EltaRio, ex, oCmd);
@@ -887,9 +911,9 @@ namespace EVDANO.FrameworkBase
 
                         this.showStatement(oCmd);
 
+                        bool bHandleConnection = false;
                         try
                         {
-                            bool bHandleConnection = false;
                             if (oConn.State != ConnectionState.Open)
                             {
                                 oConn.Open();
@@ -906,6 +930,8 @@ namespace EVDANO.FrameworkBase
                         }
                         catch (Exception ex)
                         {
+                            if (bHandleConnection)
+                                oConn.Close();
                             System.Diagnostics.Trace.WriteLine(ex.Message);
                             System.Diagnostics.Trace.WriteLine(ex.StackTrace);
                             this.HandleException(this.EltaRio, ex, oCmd);
@@ -1072,9 +1098,9 @@ namespace EVDANO.FrameworkBase
                             sbDelete.Append(" AND ");
 
                             OleDbParameter oParam = new OleDbParameter(sParam, oCol.Type);
-                            // Unlike the update, the key here comes from the current Values, not
-                            // from the originals.
-                            oParam.Value = m_cValues[oCol.Name];
+                            // As in the update, the key comes from the originals, so the stored row
+                            // is deleted even when the key was edited in Values.
+                            oParam.Value = m_cOriginalValues[oCol.Name];
                             oCmd.Parameters.Add(oParam);
                             nParam++;
                         }
@@ -1288,11 +1314,11 @@ namespace EVDANO.FrameworkBase
                     oLabel.Append(oParam.ParameterName + " " + oParam.OleDbType + " " + oParam.Value);
                     oLabel.Append(Environment.NewLine);
                 }
-                oLabel.Append(Environment.NewLine);
-                oLabel.Append(ex.Message);
-                oLabel.Append(Environment.NewLine);
-                oLabel.Append(ex.StackTrace);
             }
+            oLabel.Append(Environment.NewLine);
+            oLabel.Append(ex.Message);
+            oLabel.Append(Environment.NewLine);
+            oLabel.Append(ex.StackTrace);
 
             string sMsg = oLabel.ToString();
             if (m_bShowErrorMessageOnScreen)
@@ -1301,7 +1327,7 @@ namespace EVDANO.FrameworkBase
             }
             else
             {
-                string sLabel = "An exception of type " + sMsg.GetType() + " was encountered.";
+                string sLabel = "An exception of type " + ex.GetType() + " was encountered.";
 
                 oSession.ErrorLogger.LogError(ex, sLabel, sLabel, 13, ErrorType.Error, MessageBoxButtons.OK, null);
             }
@@ -1319,8 +1345,9 @@ namespace EVDANO.FrameworkBase
         protected DataLayerBase Copy (DataLayerBase oNewObject)
         {
             // Fills oNewObject's original and current tables from this object's original values,
-            // so unsaved edits are not copied. Numeric primary keys are reset to NoValueInt so
-            // that Save generates a new key; other primary keys are left out entirely.
+            // so unsaved edits are not copied. Numeric and Date primary keys are reset to their
+            // no-value defaults so that Save generates a new key; other primary keys are left out
+            // entirely.
             Hashtable cCopyA = new Hashtable();
             Hashtable cCopyB = new Hashtable();
 
@@ -1379,6 +1406,11 @@ namespace EVDANO.FrameworkBase
                     {
                         cCopyA[oCol.Name] = DataLayerBase.NoValueInt;
                         cCopyB[oCol.Name] = DataLayerBase.NoValueInt;
+                    }
+                    else if (oCol.Type == OleDbType.Date)
+                    {
+                        cCopyA[oCol.Name] = DataLayerBase.NoValueDateTime;
+                        cCopyB[oCol.Name] = DataLayerBase.NoValueDateTime;
                     }
                 }
             }
