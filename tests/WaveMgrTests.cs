@@ -105,6 +105,15 @@ namespace EVDANO.Tests
             // a mono file whose last block is short
             WaveMgr oMono = load(TestData.WriteWave(Path.Combine(m_sDir, "mono.wav"), 1, 16, 8000, aiTone.Take(4100).ToArray()));
             Assert.Equal(10 * Math.Log10(1000.0 * 1000.0 / 2), oMono.GetRMS(WaveMgr.WaveLoadMode.eMonoFromFirstChannel), 1);
+            // a tone on an offset, between two silent parts: the offset is the mean of the tone's section
+            int[] aiMitStille = Enumerable.Repeat(0, 2000).Concat(aiTone.Take(4000)).Concat(Enumerable.Repeat(0, 2000)).Select(n => n + 2000).ToArray();
+            WaveMgr oStille = load(TestData.WriteWave(Path.Combine(m_sDir, "stille.wav"), 1, 16, 8000, aiMitStille));
+            Assert.Equal(10 * Math.Log10(1000.0 * 1000.0 / 2 / 2), oStille.GetRMS(WaveMgr.WaveLoadMode.eMonoFromFirstChannel), 1);
+
+            // DateiSpeichern writes 16-bit stereo with the samples on both channels
+            WaveMgr oStereo = load(oMono.DateiSpeichern(Path.Combine(m_sDir, "stereo.wav")));
+            Assert.Equal(2, oStereo.WaveHeaderData.nChannels);
+            Assert.Equal(aiTone.Take(4100), oStereo.ReadFullWaveData(WaveMgr.WaveLoadMode.eMonoFromSecondChannel));
 
             string sCopy = Path.Combine(m_sDir, "kopie.wav");
             Assert.True(oWaveMgr.CopyFileTo(sCopy));

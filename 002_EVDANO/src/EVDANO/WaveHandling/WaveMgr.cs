@@ -442,9 +442,16 @@ namespace EVDANO.WaveHandling
 
             // Passes the file's own length, so lDataLength counts every byte after the data chunk
             // header.
-            bool bSuccess = this.ReadWaveHeader(ref oBR, oFI.Length, oFI.Name);
-            oBR.Close();
-            oWaveFile.Close();
+            bool bSuccess;
+            try
+            {
+                bSuccess = this.ReadWaveHeader(ref oBR, oFI.Length, oFI.Name);
+            }
+            finally
+            {
+                oBR.Close();
+                oWaveFile.Close();
+            }
 
             if (!bSuccess)
             {
@@ -516,6 +523,11 @@ namespace EVDANO.WaveHandling
                 if (sData4 == sUNALIGN)
                 {
                     break;
+                }
+                // A chunk that declares more bytes than remain ends the walk as well.
+                if (uDataLength > oBR.BaseStream.Length - oBR.BaseStream.Position)
+                {
+                    return false;
                 }
                 for (i = 0; i < uDataLength; i++)
                 {
@@ -607,7 +619,7 @@ namespace EVDANO.WaveHandling
             // The output rate is dScanRate rounded to an int.
             wf.SamplesPerSecond = Convert.ToInt32(this.WaveHeaderData.dScanRate);
 
-            wf.BlockAlign = Convert.ToInt16(wf.BitsPerSample / 8);
+            wf.BlockAlign = Convert.ToInt16(wf.BitsPerSample / 8 * wf.Channels);
             wf.AverageBytesPerSecond = wf.BlockAlign * wf.SamplesPerSecond;
 
             // Bytes per frame of the source file (width × channels), for example 4 for 16-bit
@@ -632,21 +644,21 @@ namespace EVDANO.WaveHandling
 
 
                 int[] aiInputBuffer = new int[WRITE_BLOCK_LENGTH];
-                long lRawDataLength = this.FileInfo.Length - (long)this.WaveHeaderData.lHeaderLength;
                 long lBlocksRead = 0;
-                double seconds = 0;
+                // The whole source file.
+                double seconds = (double)ow.lNumerOfSamples / ow.uScanRate;
 
 
 
                 //ursprüngliche, unparitate Dateilänge in Bytes
-                long lOrigFileEnd = this.WaveHeaderData.lHeaderLength + (long)(seconds * ow.uScanRate + 0.5) * oHeaderLength;
+                long lOrigFileEnd = ow.lHeaderLength + (long)(seconds * ow.uScanRate + 0.5) * oHeaderLength;
 
 
 
                 // falls man am Ende was auschneidet
 
-                if (lOrigFileEnd > lRawDataLength)
-                    lOrigFileEnd = lRawDataLength;
+                if (lOrigFileEnd > this.FileInfo.Length)
+                    lOrigFileEnd = this.FileInfo.Length;
 
 
                 int newWaveFileLength = 0;
@@ -672,10 +684,14 @@ namespace EVDANO.WaveHandling
 
                     try
                     {
+                        // The source header, since createRIFF has replaced the member header.
+                        ReadFileSection(oBR, ow, iMaxReadLength, ref aiInputBuffer, WaveLoadMode.eMonoFromFirstChannel);
                         for (int i = 0; i < iMaxReadLength; i++)
                         {
+                            // The same value goes to both output channels.
                             this.Writer.Write((short)aiInputBuffer[i]);
-                            newWaveFileLength++;
+                            this.Writer.Write((short)aiInputBuffer[i]);
+                            newWaveFileLength += 2;
                         }
                         lBlocksRead++;
                     }
@@ -1050,8 +1066,8 @@ namespace EVDANO.WaveHandling
         {
 
             // Returns the level in dB relative to one sample unit, after removing the mean of the
-            // detected section. -1000 means the file could not be opened or its header was
-            // rejected.
+            // detected section. -1000 means the file could not be opened or read, or its header
+            // was rejected.
             double dAmplitudeEffectiveValue = 0;
             long iCount = 0;
             double dAmount = 0;
@@ -1075,7 +1091,11 @@ namespace EVDANO.WaveHandling
             // Starts from an empty header. ReadWaveHeader assigns only on success, so a rejected
             // file leaves this blank header in place.
             m_oWaveHeader = new WaveMgr.WaveHeader();
-            if (!this.ReadWaveHeader(ref oBR, this.FileInfo.Length, this.FileInfo.Name))
+            bool bHeaderRead = false;
+            // A file that ends inside its header is rejected as well.
+            try { bHeaderRead = this.ReadWaveHeader(ref oBR, this.FileInfo.Length, this.FileInfo.Name); }
+            catch (IOException) { }
+            if (!bHeaderRead)
             {
                 oBR.Close();
                 oWaveFile.Close();
@@ -1101,7 +1121,7 @@ namespace EVDANO.WaveHandling
 
             // Four passes over all the data, each starting again at the first sample. Pass 1 finds
             // min and max. Pass 2 finds where the signal first and last rises above the midpoint.
-            // Pass 3 sums the samples after that start. Pass 4 sums the squared deviations from
+            // Pass 3 sums the samples between those two. Pass 4 sums the squared deviations from
             // their mean.
             for (int passes = 1; passes < 5; passes++)
             {
@@ -1186,9 +1206,9 @@ namespace EVDANO.WaveHandling
                                 case 3:
                                     for (int i = 0; i < nReadableBlockLength; i++)
                                     {
-                                        // Only samples after the start index are added, up to the
-                                        // end of the data.
-                                        if (i + lBlocksRead * m_uReadBlockLength > iFirstSampleIndex)
+                                        // Only the samples of the section are added, as many as
+                                        // the mean is divided by.
+                                        if (i + lBlocksRead * m_uReadBlockLength >= iFirstSampleIndex && i + lBlocksRead * m_uReadBlockLength < iLastsampleIndex)
                                         {
                                             iProfileValue += aiInputBuffer[i];
                                         }
@@ -1222,7 +1242,7 @@ namespace EVDANO.WaveHandling
 
                         lBlocksRead++;
                     }
-                    catch (Exception) { oBR.Close(); oWaveFile.Close(); }
+                    catch (Exception) { oBR.Close(); oWaveFile.Close(); return -1000; }
                 }
             }
 
@@ -1266,9 +1286,10 @@ namespace EVDANO.WaveHandling
             m_oFileInfo = oFI;
             if (oFI != null && oFI.Exists)
             {
+                FileStream oWaveFile = null;
                 try
                 {
-                    FileStream oWaveFile = new FileStream(oFI.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    oWaveFile = new FileStream(oFI.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
                     BinaryReader oBR = new BinaryReader(oWaveFile);
                     bWorked = this.ReadWaveHeader(ref oBR, oFI.Length, oFI.Name);
                     oBR.Close();
@@ -1281,6 +1302,8 @@ namespace EVDANO.WaveHandling
                 {
                     // Only IOException is caught; other exceptions from opening or reading reach
                     // the caller.
+                    if (oWaveFile != null)
+                        oWaveFile.Close();
                     MessageBox.Show(null, "Diese Wave-Datei ist beschädigt und kann daher nicht eingelesen werden.", "Info", MessageBoxButtons.OK);
                 }
             }
