@@ -53,6 +53,14 @@ namespace EVDANO.Tests
             Assert.StartsWith("#", sText);
             Assert.Contains("Fehler 19", sText);
             Assert.DoesNotContain("Fehler 1x", sText);
+
+            // an entry longer than the minimum size is kept whole
+            oLogger.LogError(new Exception("Langer Fehler"), new string('y', 3000), null, ErrorLogger.OUTPUT_IN_LOGFILE, ErrorType.Error, MessageBoxButtons.OK, null);
+            sText = File.ReadAllText(sLog);
+            Assert.StartsWith("#", sText);
+            Assert.Contains("Langer Fehler", sText);
+            Assert.Contains(new string('y', 3000), sText);
+            Assert.DoesNotContain("Fehler 19", sText);
         }
 
         [Fact]

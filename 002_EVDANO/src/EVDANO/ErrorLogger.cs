@@ -301,8 +301,8 @@ namespace EVDANO
 
         private void logEvent(string sEventText, Action.ActionArtEnum eActionArt)
         {
-            // Write adds no line break.
-            Trace.Write(sEventText);
+            // One line per event.
+            Trace.WriteLine(sEventText);
             Action a = new Action();
 
             a.DateTime = DateTime.Now;
@@ -345,6 +345,23 @@ namespace EVDANO
 				}
 			}
 
+			// When no entry starts in that part, the last entry is kept whole: the entry starts
+			// are counted, and the file is read again up to the last one.
+			if (sLine == null)
+			{
+				int nEntries = 0;
+				sr.BaseStream.Seek(0, SeekOrigin.Begin);
+				sr.DiscardBufferedData();
+				while ((sLine = sr.ReadLine()) != null)
+					if (sLine.StartsWith(this.m_sStartOfEntry))
+						nEntries++;
+				sr.BaseStream.Seek(0, SeekOrigin.Begin);
+				sr.DiscardBufferedData();
+				while (nEntries > 0 && (sLine = sr.ReadLine()) != null)
+					if (sLine.StartsWith(this.m_sStartOfEntry))
+						nEntries--;
+			}
+
 			// Drops the last four characters as the extension, so "App.log" gives "App1.log" as
 			// the temporary file.
 			string sAppendName = m_oFileInfo.FullName.Substring(0,m_oFileInfo.FullName.Length-4) +
@@ -354,7 +371,7 @@ namespace EVDANO
 
 			while (oTempFileInfo.Exists)
 			{
-				oTempFileInfo = new FileInfo(oTempFileInfo.Name + "1");
+				oTempFileInfo = new FileInfo(oTempFileInfo.FullName + "1");
 			}
 
 			StreamWriter sw = oTempFileInfo.AppendText();
