@@ -274,7 +274,7 @@ namespace EVDANO
             header2.uDataLength = ((uint) header2.lNumerOfSamples) * header2.nChannels * header2.nBytesPerSample;
             header2.dScanRate = iScanRateOut;
             header2.uBytesPerSecond = (header2.nChannels * header2.uScanRate) * header2.nBytesPerSample;
-            header2.uFileLength = (uint) (header2.lNumerOfSamples + waveHeaderData.lHeaderLength);
+            header2.uFileLength = (uint) (header2.uDataLength + waveHeaderData.lHeaderLength);
             header2.lHeaderLength = waveHeaderData.lHeaderLength;
             header2.lDataLength = header2.uDataLength;
             mgr.WaveData = new int[numArray4.Length];

@@ -251,7 +251,8 @@ namespace EVDANO.Dialoge
             if (AktiverBenutzer.Passwort == "")
             {
                 lbInfo.Text = "Für Sie ist in der Datenbank noch kein Passwort hinterlegt." + Environment.NewLine + "Bitte wählen Sie 'Passwort neu anlegen'";
-                m_oLabelInfoNormalColor = lbInfo.ForeColor;
+                if (lbInfo.ForeColor != Color.Red)
+                    m_oLabelInfoNormalColor = lbInfo.ForeColor;
                 lbInfo.ForeColor = Color.Red;
                 tbPasswort.Enabled = false;
                 btOK.Enabled = false;

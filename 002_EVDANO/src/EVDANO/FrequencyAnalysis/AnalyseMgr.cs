@@ -102,7 +102,7 @@ namespace EVDANO.FrequencyAnalysis
             double dMinimaleSignalLaenge = m_oOktaveAnalyseManager.GetMinSingalLength(
                 m_oOktaveAnalyseManager.LowFrequencyIndex, oAnalyseTyp, m_oWaveMagr.WaveHeaderData.dScanRate);
 
-            if (dMinimaleSignalLaenge > m_oWaveMagr.WaveHeaderData.lNumerOfSamples / m_oWaveMagr.WaveHeaderData.dScanRate)
+            if (dMinimaleSignalLaenge > (m_oWaveMagr.AusschnittIndexMax - m_oWaveMagr.AusschnittIndexMin) / m_oWaveMagr.WaveHeaderData.dScanRate)
             {
                 double dCenterFrequency = m_oOktaveAnalyseManager.GetCenterFrequency(m_oOktaveAnalyseManager.LowFrequencyIndex, oAnalyseTyp.Bandbreite);
                 DialogResult oDr = MessageBox.Show("Datei: " + m_oWaveMagr.FileInfo.FullName + ":" + Environment.NewLine +
