@@ -1,4 +1,3 @@
-
 namespace EVDANO.FrequencyAnalysis
 {
 	/// <summary>
