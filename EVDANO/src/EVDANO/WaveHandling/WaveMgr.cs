@@ -505,7 +505,7 @@ namespace EVDANO.WaveHandling
             uint sData4;
             uint uDataLength;
             //data header mit samplecount
-            const uint sUNALIGN = (((uint)'a') << 24) + (((uint)'t') << 16) + (((uint)'a') << 8) + ((uint)'d');
+            const uint sDATA = (((uint)'a') << 24) + (((uint)'t') << 16) + (((uint)'a') << 8) + ((uint)'d');
 
             // Walks the chunks after fmt and skips each one by its declared size until a data
             // chunk is found. If the bytes run out first, the method returns false.
@@ -520,7 +520,7 @@ namespace EVDANO.WaveHandling
                 {
                     return false;
                 }
-                if (sData4 == sUNALIGN)
+                if (sData4 == sDATA)
                 {
                     break;
                 }
@@ -624,7 +624,7 @@ namespace EVDANO.WaveHandling
 
             // Bytes per frame of the source file (width × channels), for example 4 for 16-bit
             // stereo. It is computed before createRIFF replaces the header.
-            uint oHeaderLength = this.WaveHeaderData.nBytesPerSample * this.WaveHeaderData.nChannels;
+            uint uBytesPerFrame = this.WaveHeaderData.nBytesPerSample * this.WaveHeaderData.nChannels;
 
             try
             {//erzeuge riff Input
@@ -637,7 +637,7 @@ namespace EVDANO.WaveHandling
 
 
                 //nach vorne an den Anfang gehen
-                long lFileSeek = this.WaveHeaderData.lHeaderLength + (long)(bw + 0.5) * oHeaderLength;
+                long lFileSeek = this.WaveHeaderData.lHeaderLength + (long)(bw + 0.5) * uBytesPerFrame;
                 oWaveFile.Seek(lFileSeek, SeekOrigin.Begin);
 
                 BinaryReader oBR = new BinaryReader(oWaveFile);
@@ -651,7 +651,7 @@ namespace EVDANO.WaveHandling
 
 
                 //ursprüngliche, unparitate Dateilänge in Bytes
-                long lOrigFileEnd = ow.lHeaderLength + (long)(seconds * ow.uScanRate + 0.5) * oHeaderLength;
+                long lOrigFileEnd = ow.lHeaderLength + (long)(seconds * ow.uScanRate + 0.5) * uBytesPerFrame;
 
 
 
@@ -669,10 +669,10 @@ namespace EVDANO.WaveHandling
                     // When less than one full block remains before lOrigFileEnd, the read length
                     // is cut to the frames that remain. The loop ends when that count reaches zero
                     // or less.
-                    if (lOrigFileEnd < oBR.BaseStream.Position + (WRITE_BLOCK_LENGTH) * oHeaderLength)
+                    if (lOrigFileEnd < oBR.BaseStream.Position + (WRITE_BLOCK_LENGTH) * uBytesPerFrame)
                     {//letzter Fetch
 
-                        iMaxReadLength = (lOrigFileEnd - oBR.BaseStream.Position) / oHeaderLength;
+                        iMaxReadLength = (lOrigFileEnd - oBR.BaseStream.Position) / uBytesPerFrame;
                         Trace.WriteLine("Last fetch: ");
                         Trace.WriteLine("oBR.BaseStream.Position + BLOCK_LENGTH * oWaveHeader.nBytesPerSample * oWaveHeader.nChannels: " +
                                         (oBR.BaseStream.Position + WRITE_BLOCK_LENGTH * this.WaveHeaderData.nBytesPerSample * this.WaveHeaderData.nChannels).ToString());
@@ -852,10 +852,10 @@ namespace EVDANO.WaveHandling
             wf.SamplesPerSecond = (int)ow.uScanRate;
             wf.AverageBytesPerSecond = (int)ow.uBytesPerSecond;
 
-            uint oHeaderLength = ow.nBytesPerSample * ow.nChannels;
+            uint uBytesPerFrame = ow.nBytesPerSample * ow.nChannels;
             // Rounded to the nearest frame as GetAusschnittValues does, and cut at the file's end.
-            long lFirst = ow.lHeaderLength + (long)(dFrom * ow.uScanRate + 0.5) * oHeaderLength;
-            long lEnd = Math.Min(ow.lHeaderLength + (long)(dTo * ow.uScanRate + 0.5) * oHeaderLength, this.FileInfo.Length);
+            long lFirst = ow.lHeaderLength + (long)(dFrom * ow.uScanRate + 0.5) * uBytesPerFrame;
+            long lEnd = Math.Min(ow.lHeaderLength + (long)(dTo * ow.uScanRate + 0.5) * uBytesPerFrame, this.FileInfo.Length);
             try
             {
                 this.createRIFF(sFullFileName, wf);
@@ -890,7 +890,7 @@ namespace EVDANO.WaveHandling
 
         public int[] GetAusschnittValues(double dFrom, double dTo, string sFullFileName, WaveLoadMode eWaveLoadMode)
         {
-            uint oHeaderLength = this.WaveHeaderData.nBytesPerSample * this.WaveHeaderData.nChannels;
+            uint uBytesPerFrame = this.WaveHeaderData.nBytesPerSample * this.WaveHeaderData.nChannels;
 
             // The output length is the number of frames between the rounded bounds: 0.5 s at
             // 8000 Hz gives 4000 entries. A dTo below dFrom gives a negative size, which throws
@@ -902,7 +902,7 @@ namespace EVDANO.WaveHandling
 
                 //nach vorne an den Anfang gehen
 
-                long lFileSeek = this.WaveHeaderData.lHeaderLength + (long)(dFrom * this.WaveHeaderData.uScanRate + 0.5) * oHeaderLength;
+                long lFileSeek = this.WaveHeaderData.lHeaderLength + (long)(dFrom * this.WaveHeaderData.uScanRate + 0.5) * uBytesPerFrame;
                 // Seeks to the frame nearest dFrom: the header length plus the rounded sample
                 // index times bytes per frame. Example: 44 + 8000 × 4 = 32044 for 1.0 s of 8 kHz
                 // 16-bit stereo.
@@ -917,7 +917,7 @@ namespace EVDANO.WaveHandling
 
                 long lBlocksRead = 0;
 
-                long lOrigFileEnd = this.WaveHeaderData.lHeaderLength + (long)(dTo * this.WaveHeaderData.uScanRate + 0.5) * oHeaderLength;
+                long lOrigFileEnd = this.WaveHeaderData.lHeaderLength + (long)(dTo * this.WaveHeaderData.uScanRate + 0.5) * uBytesPerFrame;
                 if (lOrigFileEnd > this.FileInfo.Length)
                     lOrigFileEnd = this.FileInfo.Length;
 
@@ -930,10 +930,10 @@ namespace EVDANO.WaveHandling
                     // A block covers m_uReadBlockLength frames. When fewer remain before
                     // lOrigFileEnd, only those are read, and the loop stops once no whole frame
                     // remains.
-                    if (lOrigFileEnd < oBR.BaseStream.Position + m_uReadBlockLength * oHeaderLength)
+                    if (lOrigFileEnd < oBR.BaseStream.Position + m_uReadBlockLength * uBytesPerFrame)
                     {//letzter Fetch
 
-                        iMaxReadLength = (lOrigFileEnd - oBR.BaseStream.Position) / oHeaderLength;
+                        iMaxReadLength = (lOrigFileEnd - oBR.BaseStream.Position) / uBytesPerFrame;
                     }
 
 
@@ -1109,7 +1109,7 @@ namespace EVDANO.WaveHandling
             //bestimme den bei der Berechnung verwendeten Read-Block-Faktor
             uint uiBytesPerSample = m_oWaveHeader.nBitsPerSample / 8u;
 
-            bool bLanguage = false;
+            bool bAboveOffset = false;
             int iMaxValue = int.MinValue;
             int iMinValue = int.MaxValue;
             int iOffset = 0;
@@ -1179,7 +1179,7 @@ namespace EVDANO.WaveHandling
                                 case 2:
                                     //Anfang und Ende der Aufnahme rausfinden
                                     if (lBlocksRead == 0)
-                                        bLanguage = aiInputBuffer[0] > iOffset;
+                                        bAboveOffset = aiInputBuffer[0] > iOffset;
 
                                     for (int i = 0; i < nReadableBlockLength; i++)
                                     {
@@ -1187,9 +1187,9 @@ namespace EVDANO.WaveHandling
                                         // already above it. The first rise sets the start index,
                                         // but only while that index is still 0; every rise moves
                                         // the last index.
-                                        if (!bLanguage && aiInputBuffer[i] > iOffset)
+                                        if (!bAboveOffset && aiInputBuffer[i] > iOffset)
                                         {
-                                            bLanguage = true;
+                                            bAboveOffset = true;
                                             if (iFirstSampleIndex == 0)
                                             {
                                                 iFirstSampleIndex = i + lBlocksRead * m_uReadBlockLength;
@@ -1198,7 +1198,7 @@ namespace EVDANO.WaveHandling
                                         }
                                         // The 100-unit margin keeps small ripples around the
                                         // midpoint from counting as new rises.
-                                        if (aiInputBuffer[i] < iOffset - 100) bLanguage = false;
+                                        if (aiInputBuffer[i] < iOffset - 100) bAboveOffset = false;
                                     }
 
 
