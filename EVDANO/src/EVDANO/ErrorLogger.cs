@@ -154,9 +154,9 @@ namespace EVDANO
 				}
 				sw.WriteLine("Actions:");
 				// Each action is written through Action.ToString.
-				foreach (var zeitraum in this.m_clActions)
+				foreach (var oAction in this.m_clActions)
 				{
-				    sw.WriteLine(zeitraum);
+				    sw.WriteLine(oAction);
 				}
                 sw.WriteLine(Environment.NewLine);
 		        sw.Close();

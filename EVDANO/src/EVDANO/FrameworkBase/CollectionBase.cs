@@ -133,22 +133,22 @@ namespace EVDANO.FrameworkBase
 					String sQuery = "delete from " + m_sRelationTab + " where " + m_sRelColumnName + "=?;";
 					System.Diagnostics.Trace.WriteLine(sQuery);
 
-					System.Data.OleDb.OleDbConnection odbcConnection = new System.Data.OleDb.OleDbConnection(oObj.EltaRio.ConnectionString);
-					odbcConnection.Open();
+					System.Data.OleDb.OleDbConnection oConnection = new System.Data.OleDb.OleDbConnection(oObj.EltaRio.ConnectionString);
+					oConnection.Open();
 
-					OleDbCommand odcCommand = odbcConnection.CreateCommand();
+					OleDbCommand oCommand = oConnection.CreateCommand();
 
-					OleDbTransaction odbcTransaction = odbcConnection.BeginTransaction();
+					OleDbTransaction oTransaction = oConnection.BeginTransaction();
 
 					try
 					{
 						//Delete
-						odcCommand.Transaction = odbcTransaction;
-						odcCommand.CommandText = sQuery;
+						oCommand.Transaction = oTransaction;
+						oCommand.CommandText = sQuery;
 						// OleDb binds parameters by position, not by name, so the order of
 						// AddWithValue calls must match the '?' placeholders.
-						odcCommand.Parameters.AddWithValue("?", m_sObjectID);
-						odcCommand.ExecuteNonQuery();
+						oCommand.Parameters.AddWithValue("?", m_sObjectID);
+						oCommand.ExecuteNonQuery();
 						
 						for(int nZaehler=0; nZaehler<this.Count; nZaehler++)
 						{
@@ -157,16 +157,16 @@ namespace EVDANO.FrameworkBase
 							String sInsString = sInsertString + "?);";
 							System.Diagnostics.Trace.WriteLine(sInsString);
 
-							odcCommand.CommandText = sInsString;
+							oCommand.CommandText = sInsString;
 							// The command is reused, so the delete parameter has to be cleared
 							// before binding the two insert values.
-							odcCommand.Parameters.Clear();
-							odcCommand.Parameters.AddWithValue("?", m_sObjectID);
-							odcCommand.Parameters.AddWithValue("?", oLayerObj.Values[oLayerObj.Table.Primaries[0].Name]);
-							odcCommand.ExecuteNonQuery();
+							oCommand.Parameters.Clear();
+							oCommand.Parameters.AddWithValue("?", m_sObjectID);
+							oCommand.Parameters.AddWithValue("?", oLayerObj.Values[oLayerObj.Table.Primaries[0].Name]);
+							oCommand.ExecuteNonQuery();
 						}
 
-						odbcTransaction.Commit();
+						oTransaction.Commit();
 					}
 					catch (Exception e)
 					{
@@ -174,11 +174,11 @@ namespace EVDANO.FrameworkBase
 						// the relations were not saved.
 						try 
 						{
-							odbcTransaction.Rollback();
+							oTransaction.Rollback();
 						}
 						catch (OleDbException ex)
 						{
-							if (odbcTransaction.Connection != null)
+							if (oTransaction.Connection != null)
 							{
 								String sMessage = "Fehler in CollectionBase(), SaveRelationsToObject: vom Typ " + ex.GetType() + " ist während des Rollback aufgetreten.";
 								oObj.EltaRio.ErrorLogger.LogError(ex, sMessage, sMessage, 13, ErrorType.Error, MessageBoxButtons.OK, null);
@@ -193,7 +193,7 @@ namespace EVDANO.FrameworkBase
 					finally
 					{
 						// The connection is closed on success and on failure.
-						odbcConnection.Close();
+						oConnection.Close();
 					}
 				}
 			}

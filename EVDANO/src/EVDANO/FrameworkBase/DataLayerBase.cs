@@ -1138,7 +1138,7 @@ namespace EVDANO.FrameworkBase
                 }
 
                 // Only here does IsDeleted become true; the object keeps its values.
-                this.m_sIsDeleted = true;
+                this.m_bIsDeleted = true;
                 return true;
             }
         }
@@ -1225,7 +1225,7 @@ namespace EVDANO.FrameworkBase
         {
             get
             {
-                return m_sIsDeleted;
+                return m_bIsDeleted;
             }
         }
         public bool IsDirty
@@ -1439,7 +1439,7 @@ namespace EVDANO.FrameworkBase
 
         #endregion
         #region private memebers
-        private bool                m_sIsDeleted                = false;
+        private bool                m_bIsDeleted                = false;
         private string              m_sIsReferencedText         = "Das Objekt ist referenziert";
         private bool                m_bShowErrorMessageOnScreen = true;
         private string              m_sLogFile                  = null;

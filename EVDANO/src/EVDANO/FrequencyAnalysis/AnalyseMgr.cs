@@ -67,9 +67,9 @@ namespace EVDANO.FrequencyAnalysis
             m_oFFTMgr.WhileCalculatingDelegateProp = m_oWhileFFT;
             m_oFFTMgr.AfterFinishFFT = afterFinishFFTAnalyse;
 
-            var file = m_oWaveMagr.GetInt32RawDataForAusschnitt(); 
+            var aiData = m_oWaveMagr.GetInt32RawDataForAusschnitt(); 
 
-            m_oFFTMgr.FFTInBlocksInit(file, uFFTBlockLength, uFFTBlockLength/2, 
+            m_oFFTMgr.FFTInBlocksInit(aiData, uFFTBlockLength, uFFTBlockLength/2, 
                 m_oWaveMagr.WaveHeaderData.dScanRate, dKalibrierwert, true, m_oWhileFFT);
             m_oFFTMgr.FFTInBlocks();
 

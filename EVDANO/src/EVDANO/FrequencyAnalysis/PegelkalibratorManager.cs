@@ -76,11 +76,11 @@ namespace EVDANO.FrequencyAnalysis
                 uint uiAccessed = 0;
                 ASCIIEncoding enc = new ASCIIEncoding();
 
-                String sCRLF = enc.GetString(new byte[] { 13 });// CarriageReturn
+                String sCR = enc.GetString(new byte[] { 13 });// CarriageReturn
 
                 if ((uiNumValues / m_oWaveMgr.WaveHeaderData.uScanRate) < 4)
                 {
-                    MessageBox.Show(m_oForm, "Die Datei oder der ausgwählte Ausschnitt ist zu kurz, um als Kalibriersignal verwendet zu werden" + sCRLF + sCRLF +
+                    MessageBox.Show(m_oForm, "Die Datei oder der ausgwählte Ausschnitt ist zu kurz, um als Kalibriersignal verwendet zu werden" + sCR + sCR +
                                "Die ausgewählte Datei, bzw. der ausgewählte Ausschnitt muss mindestens 4s lang sein",
                                "Kalibriersignal zu kurz", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return false;
@@ -183,17 +183,17 @@ namespace EVDANO.FrequencyAnalysis
                     #region Kalibrierung ist fragwuerdig
                     String sMessage = null;
 
-                    String sMessage2 = "Dies kann zum Beispiel kurz nach dem Einschalten des Pegelmessers vorkommen, wenn die Polarisationsspannung noch nicht ihren endgültigen Wert erreicht hat." + sCRLF +
+                    String sMessage2 = "Dies kann zum Beispiel kurz nach dem Einschalten des Pegelmessers vorkommen, wenn die Polarisationsspannung noch nicht ihren endgültigen Wert erreicht hat." + sCR +
                              "Dieser Vorgang dauert je nach Fabrikat bis zu einigen Minuten.";
 
                     if (iDirUp <= -20)
-                        sMessage = "Der Pegel kriecht abwärts." + sCRLF + sCRLF + sMessage2;
+                        sMessage = "Der Pegel kriecht abwärts." + sCR + sCR + sMessage2;
                     else if (iDirUp >= 20)
-                        sMessage = "Der Pegel kriecht aufwärts." + sCRLF + sCRLF + sMessage2;
+                        sMessage = "Der Pegel kriecht aufwärts." + sCR + sCR + sMessage2;
                     else
                         sMessage = "Der Pegel schwankt stark.";
 
-                    if (MessageBox.Show(m_oForm, sMessage + sCRLF + sCRLF + "Es konnte kein eindeutiger Kalibrierwert ermittelt werden." + sCRLF + "Möchten Sie stattdessen den Mittelwert des Auschnittes zum Kalibrieren verwenden ?",
+                    if (MessageBox.Show(m_oForm, sMessage + sCR + sCR + "Es konnte kein eindeutiger Kalibrierwert ermittelt werden." + sCR + "Möchten Sie stattdessen den Mittelwert des Auschnittes zum Kalibrieren verwenden ?",
                         "Kalibrierung ist fragwürdig", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     {
                         bOK = true;
@@ -208,8 +208,8 @@ namespace EVDANO.FrequencyAnalysis
 
                     if (m_dKalibrierwert == INVALID_DB ||
                         MessageBox.Show(m_oForm,
-                        "Aus dem Signal wurde ein Kalibrierwert berechnet." + sCRLF + sCRLF +
-                        String.Format("Die Kalibrierdifferenz zum letzten Kalibriervorgang beträgt {0:F1} dB.", dKalDifferenz) + sCRLF + sCRLF +
+                        "Aus dem Signal wurde ein Kalibrierwert berechnet." + sCR + sCR +
+                        String.Format("Die Kalibrierdifferenz zum letzten Kalibriervorgang beträgt {0:F1} dB.", dKalDifferenz) + sCR + sCR +
                         "Möchten Sie diesen Kalibrierwert verwenden ?",
                         "Kalibriervorgang erfolgreich", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     {

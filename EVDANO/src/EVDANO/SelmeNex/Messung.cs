@@ -64,7 +64,7 @@ namespace EVDANO.SelmeNex
 			m_nNumerOfSamplesPerChannel = 0;
 			// SLOPE and Y_OFFSET are parsed with '.' as the decimal separator, so "0.0025" reads
 			// as 0.0025 on any system locale.
-			CultureInfo deCulture = new CultureInfo("en");
+			CultureInfo enCulture = new CultureInfo("en");
 
 			String sHeaderFilePath = m_sFilePath + "\\" + Dateiname + ".HDR";
 			if (!System.IO.File.Exists(sHeaderFilePath))
@@ -94,8 +94,8 @@ namespace EVDANO.SelmeNex
 			oHeader.sY_OFFSET = "";
 		
 			//gemessene Header-Daten aus der Datei holen
-			System.IO.StreamReader m_sr = new System.IO.StreamReader(sHeaderFilePath, System.Text.Encoding.Default);
-			String sLine = m_sr.ReadLine();
+			System.IO.StreamReader oSR = new System.IO.StreamReader(sHeaderFilePath, System.Text.Encoding.Default);
+			String sLine = oSR.ReadLine();
 			
 			// The header ends at the first empty line. Lines after it are never read.
 			while ((sLine != null)&&(sLine != ""))
@@ -104,7 +104,7 @@ namespace EVDANO.SelmeNex
 				// A line without a space has no value part and is skipped.
 				if (nPos < 0)
 				{
-					sLine = m_sr.ReadLine();
+					sLine = oSR.ReadLine();
 					continue;
 				}
 				String sHeaderWort = sLine.Substring(0, nPos);
@@ -129,9 +129,9 @@ namespace EVDANO.SelmeNex
 					case "DEVICE" : oHeader.sDEVICE = sLine; break;
 					case "CH_SLOT" : oHeader.sCH_SLOT = sLine; break;
 				}
-				sLine = m_sr.ReadLine();
+				sLine = oSR.ReadLine();
 			}
-			m_sr.Close();
+			oSR.Close();
 
 			try
 			{
@@ -223,10 +223,10 @@ namespace EVDANO.SelmeNex
 					// VERT_UNITS, SLOPE and Y_OFFSET need at least as many entries as SERIES.
 					// Otherwise the index throws into the catch.
 					String sSlope1 = slopeArray[nKanal];
-					adSlope[nKanal] = Convert.ToDouble(sSlope1, deCulture);
+					adSlope[nKanal] = Convert.ToDouble(sSlope1, enCulture);
 					
 					String sYOffsetWert = yOffsetArray[nKanal];
-					oKanal.KalibrierOffset = Convert.ToDouble(sYOffsetWert, deCulture);
+					oKanal.KalibrierOffset = Convert.ToDouble(sYOffsetWert, enCulture);
 					adYOffset[nKanal] = oKanal.KalibrierOffset;
 				}
 			}
@@ -296,10 +296,8 @@ namespace EVDANO.SelmeNex
 					// This replaces the array sized in readHeaderData. Time = index / rate, so
 					// sample 250 at 1000 Hz lies at 0.25 s.
 					m_dXValues = new Double[m_nNumerOfSamplesPerChannel];
-					Double dAbtastrate = (Double)m_dAbtastrate;
-						
 					for (int nZaehler=0; nZaehler<m_nNumerOfSamplesPerChannel; nZaehler++)
-						m_dXValues[nZaehler] = nZaehler / dAbtastrate;					
+						m_dXValues[nZaehler] = nZaehler / m_dAbtastrate;					
 
 					br.Close();
 					fs.Close();
