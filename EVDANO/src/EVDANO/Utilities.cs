@@ -90,7 +90,7 @@ namespace EVDANO
                     // parameters by position.
                     object oValue = item ?? DBNull.Value;
                     string sParamName = "@Param" + iCount.ToString();
-                    OleDbParameter param = new OleDbParameter(sParamName, (object)oValue.GetType());
+                    OleDbParameter param = new OleDbParameter(sParamName, oValue.GetType());
                     // This value replaces the one given to the constructor.
                     param.Value = oValue;
                     oCmd.Parameters.Add(param);

@@ -92,7 +92,7 @@ namespace NorveVel
 
                 for (int i = 0; i < oObjectCollection.Count; i++)
                 {
-                    DataLayerBase o = (DataLayerBase)oObjectCollection.GetObject(i);
+                    DataLayerBase o = oObjectCollection.GetObject(i);
                     if ((int)o.Values[primaryKeyName] == pkValue)
                     {
                         index = i;
@@ -149,7 +149,7 @@ namespace NorveVel
 
                 for (int i = 0; i < oObjectCollectionBase.Count; i++)
                 {
-                    DataLayerBase  o = (DataLayerBase)oObjectCollectionBase.GetObject(i);
+                    DataLayerBase  o = oObjectCollectionBase.GetObject(i);
                     if ((int)o.Values[primaryKeyName] == pkValue)
                     {
                         oFoundObject = o;

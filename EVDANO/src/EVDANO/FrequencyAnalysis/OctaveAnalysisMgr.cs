@@ -526,7 +526,7 @@ namespace EVDANO.FrequencyAnalysis
             {
                 // Logged and not rethrown. The finish callback does not run, and a first block
                 // stays the first block.
-                m_oErrorLogger.LogError(oexp,"Dieser Rechner hat nicht genug Speicherplatz für diese Berechnung.", "Dieser Rechner hat nicht genug Speicherplatz für diese Berechnung.", (int)'\r', ErrorType.Error, MessageBoxButtons.OK, null);
+                m_oErrorLogger.LogError(oexp,"Dieser Rechner hat nicht genug Speicherplatz für diese Berechnung.", "Dieser Rechner hat nicht genug Speicherplatz für diese Berechnung.", 13, ErrorType.Error, MessageBoxButtons.OK, null);
                 return;
             }
             catch (System.Threading.ThreadAbortException)
@@ -535,13 +535,12 @@ namespace EVDANO.FrequencyAnalysis
             catch(IndexOutOfRangeException oexp)
             {
                 // For example a block longer than the first one, whose output buffers it overruns.
-                m_oErrorLogger.LogError(oexp, null, null, (int)'\r', ErrorType.Error, MessageBoxButtons.OK, null);
+                m_oErrorLogger.LogError(oexp, null, null, 13, ErrorType.Error, MessageBoxButtons.OK, null);
                 return;
             }
             catch (Exception exp)
             {
-                m_oErrorLogger.LogError(exp,null,null, (int)'\r',ErrorType.Error, MessageBoxButtons.OK, null);
-                string cr = System.Text.Encoding.ASCII.GetString(new byte[] { 13 });
+                m_oErrorLogger.LogError(exp,null,null, 13,ErrorType.Error, MessageBoxButtons.OK, null);
                 MessageBox.Show("Es ist ein Problem aufgetreten in TimeDomainOctaveAnalysis()" + System.Environment.NewLine + System.Environment.NewLine + exp.Message + System.Environment.NewLine + exp.StackTrace, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Stop);
                 return;
             }
