@@ -495,9 +495,7 @@ namespace EVDANO
 			{
 				// Format is short date, colon, long time, dot, three-digit milliseconds, two
 				// spaces, text.
-				var sn = DateTime.ToShortDateString() + ":" + DateTime.ToLongTimeString() + "." + $"{DateTime.Millisecond:D3}" + "  " + ActionInfo;
-			    
-				return sn;
+				return DateTime.ToShortDateString() + ":" + DateTime.ToLongTimeString() + "." + $"{DateTime.Millisecond:D3}" + "  " + ActionInfo;
 			}
 		}
         public int ActionListLength

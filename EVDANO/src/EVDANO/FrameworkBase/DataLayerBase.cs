@@ -673,8 +673,7 @@ namespace EVDANO.FrameworkBase
         {
             if (checkSinglePrimaryKey())
             {
-                DataLayerBase oTemp = NorveVel.MainObjectCache.GetFromCache(nPrimaryKey, this);
-                return oTemp;
+                return NorveVel.MainObjectCache.GetFromCache(nPrimaryKey, this);
             }
             return null;
         }

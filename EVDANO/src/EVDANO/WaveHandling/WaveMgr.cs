@@ -186,8 +186,7 @@ namespace EVDANO.WaveHandling
                                 iSample = oBR.ReadInt16();
                                 break;
                             case 3:
-                                byte[] aSampleIn1Arr = new byte[3];
-                                aSampleIn1Arr = oBR.ReadBytes(3);
+                                byte[] aSampleIn1Arr = oBR.ReadBytes(3);
                                 // Keeps only the upper two bytes of a 24-bit little-endian sample
                                 // and drops the lowest byte. Putting the top byte at bit 24
                                 // carries the sign, and the low 16 bits are zero, so the division
@@ -268,8 +267,7 @@ namespace EVDANO.WaveHandling
                                 break;
                             case 3:
                                 //auf je 3 Byte aufteilen
-                                byte[] aSampleIn2Arr = new byte[3];
-                                aSampleIn2Arr = oBR.ReadBytes(3);
+                                byte[] aSampleIn2Arr = oBR.ReadBytes(3);
                                 // Uses the same 24-bit reduction as the mono case. The first three
                                 // bytes of the frame belong to the first channel and the next
                                 // three to the second.
