@@ -399,7 +399,7 @@ namespace EVDANO.FrequencyAnalysis
 				}
 				// Butterfly Loops
 				int L, LE1, J, I, K;
-				double UR, UI, sina, cosa;
+				double UR, UI, WR, WI;
 
 				// Sinus-Tabelle Index
 				int SinIndex = 0;
@@ -411,17 +411,17 @@ namespace EVDANO.FrequencyAnalysis
 					for (J=1;J<=L;J++)
 					{
 						// The sine table holds interleaved pairs: the real part of the twiddle factor first,
-						// read as sina, and its imaginary part second, read as cosa.
+						// read as WR, and its imaginary part second, read as WI.
 						// Each butterfly group takes two entries, and over all stages J runs 1 + 2
 						// + … + N/2 = N − 1 times. The table therefore needs at least 2·(N − 1)
 						// entries, which is 8190 for N = 4096.
-						sina = m_dSinus[SinIndex++];
-                        cosa = m_dSinus[SinIndex++];
+						WR = m_dSinus[SinIndex++];
+                        WI = m_dSinus[SinIndex++];
 						for (I = J-1; I < m_uFFTBlockLength;  I += LE1)
 						{
 							K = I + L;
-							UR = sina * adReal[K] - cosa * adImag[K];
-							UI = sina * adImag[K] + cosa * adReal[K];
+							UR = WR * adReal[K] - WI * adImag[K];
+							UI = WR * adImag[K] + WI * adReal[K];
 							adReal[K] = adReal[I] - UR;
 							adImag[K] = adImag[I] - UI;
 							adReal[I] = adReal[I] + UR;
